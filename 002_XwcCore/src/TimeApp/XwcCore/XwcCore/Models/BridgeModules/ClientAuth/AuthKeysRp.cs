@@ -1,0 +1,16 @@
+using JsonProperty = Newtonsoft.Json.JsonPropertyAttribute;
+
+namespace RalvoTo.Xwc.Core.Models.BridgeModules.ClientAuth
+{
+    public class AuthKeysRp
+    {
+        [JsonProperty("clientKey")]
+        public string ClientKey { get; set; }
+
+        [JsonProperty("deviceId")]
+        public string DeviceId { get; set; }
+
+        [JsonProperty("deviceInfo")]
+        public string DeviceInfo { get; set; }
+    }
+}

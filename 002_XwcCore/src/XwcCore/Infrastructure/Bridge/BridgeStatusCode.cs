@@ -1,0 +1,40 @@
+namespace RalvoTo.Xwc.Core.Infrastructure.Bridge
+{
+    public enum BridgeStatusCode
+    {
+        Event = 3,
+        EmptyResponse = 2,
+        Ok = 1,
+        MethodNotKnown = -1,
+        MethodDoesNotAcceptData = -2,
+        NoBridgeMethodResponse = -3,
+        ResponseSerializationFailed = -4,
+        RequestDeserializationFailed = -5,
+        NativeMethodInvocationFailed = -6,
+        MethodArgumentConvertFailed = -7,
+        RequestedDataNotFound = -8,
+        FeatureUnavailable = -9,
+        RequestDataIncomplete = -10,
+        ApplicationInInvalidState = -11,
+        NotAvailableOnPlatform = -12,
+        MissingNativePermission = -13,
+        OperationCancelledByUser = -14,
+        AppSpecificError = -15,
+        InternalProcessingError = -16,
+        CloudConfigurationUnavailable = -17,
+        DownloadFailed = -18,
+        BiometricsFailed = -19,
+        BiometricsRequired = -20,
+        PinCodeFailed = -21,
+        AuthRequired = -22,
+        SecureStoreUnavailable = -101,
+        DocumentStoreIdFormatError = -102,
+        FapFileRequestFailed = -201,
+        TelmenoClientAuthFailed = -301,
+        TelmenoForbidden = -302,
+        TelmenoGenericError = -303,
+        NoSessionStored = -304,
+        UnknownContentPackId = -401,
+        FailedGettingPackInfo = -402
+    }
+}

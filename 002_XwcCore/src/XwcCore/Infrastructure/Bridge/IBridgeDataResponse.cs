@@ -1,0 +1,13 @@
+namespace RalvoTo.Xwc.Core.Infrastructure.Bridge
+{
+    public interface IBridgeDataResponse : IBridgeResponse
+    {
+        long? AppErrorCode { get; }
+
+        string? AppErrorMessage { get; }
+
+        object? Data { get; }
+
+        BridgeStatusCode Status { get; }
+    }
+}

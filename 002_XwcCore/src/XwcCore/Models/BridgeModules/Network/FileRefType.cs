@@ -1,0 +1,7 @@
+namespace RalvoTo.Xwc.Core.Models.BridgeModules.Network
+{
+    public enum FileRefType
+    {
+        CacheDirectory = 0
+    }
+}

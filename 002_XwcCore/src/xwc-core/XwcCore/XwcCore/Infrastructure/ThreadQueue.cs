@@ -1,0 +1,66 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace RalvoTo.Xwc.Core.Infrastructure
+{
+    public class ThreadQueue
+    {
+        private readonly Semaphore _dataLock = new Semaphore(1, 1);
+
+        private readonly Queue<Func<Task>> _tasks = new Queue<Func<Task>>();
+        private readonly Semaphore _waitLock = new Semaphore(0, 1);
+        private Thread _ownTask;
+        private bool _queueActive;
+
+        public ThreadQueue()
+        {
+            StartThreat();
+        }
+
+        public void Enqueue(Func<Task> t)
+        {
+            _dataLock.WaitOne();
+            _tasks.Enqueue(t);
+
+            if (!_queueActive)
+            {
+                _queueActive = true;
+                _waitLock.Release();
+            }
+
+            _dataLock.Release();
+        }
+
+        public void StartThreat()
+        {
+            _ownTask = new Thread(
+                async () =>
+                {
+                    while (true)
+                    {
+                        _waitLock.WaitOne();
+
+                        while (_tasks.Count > 0)
+                        {
+                            var t = _tasks.Dequeue();
+                            try
+                            {
+                                await t.Invoke();
+                            }
+                            catch (Exception)
+                            {
+                            }
+                        }
+
+                        _dataLock.WaitOne();
+                        _queueActive = false;
+                        _dataLock.Release();
+                    }
+                });
+
+            _ownTask.Start();
+        }
+    }
+}
