@@ -10,7 +10,7 @@ namespace RalvoTo.Xwc.Core
     public class XwcState
     {
         private const string LogSource = nameof(XwcState);
-        public KnownState IntegrationState { get; private set; } = KnownState.Starting;
+        public KnownState IntegrationState { get; private set; } = KnownState.Stopped;
 
         private class CheckStateResult
         {

@@ -12,6 +12,8 @@ using System.Net.Http;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 
+[assembly: Xamarin.Forms.Dependency(typeof(XwcPlugin.Services.HttpClientService))]
+
 namespace XwcPlugin.Services
 {
     public class HttpClientService : IHttpClientService

@@ -6,6 +6,8 @@ using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: Xamarin.Forms.Dependency(typeof(XwcPlugin.Services.ImageConverter))]
+
 namespace XwcPlugin.Services
 {
     public class ImageConverter : IImageConverter

@@ -3,6 +3,8 @@ using AndroidHUD;
 using RalvoTo.Xwc.Core.Infrastructure.ServiceInterface;
 using Xamarin.Essentials;
 
+[assembly: Xamarin.Forms.Dependency(typeof(XwcPlugin.Services.ProgressHudService))]
+
 namespace XwcPlugin.Services
 {
     public class ProgressHudService : IProgressHudService

@@ -2,6 +2,8 @@ using Xamarin.Essentials;
 using RalvoTo.Xwc.Core.Infrastructure.ServiceInterface;
 using Xamarin.Forms;
 
+[assembly: Xamarin.Forms.Dependency(typeof(XwcPlugin.Services.SleepModeHandler))]
+
 namespace XwcPlugin.Services
 {
     public class SleepModeHandler : ISleepModeHandler

@@ -152,7 +152,7 @@ namespace RalvoTo.Xwc.Core.BridgeModules
 
                 var fileRef = setup.RefType switch
                 {
-                    FileRefType.CacheLocal => Path.Combine(FileSystem.CacheDirectory, setup.FileRef),
+                    FileRefType.CacheDirectory => Path.Combine(FileSystem.CacheDirectory, setup.FileRef),
                     _ => setup.FileRef
                 };
                 if (!File.Exists(fileRef))

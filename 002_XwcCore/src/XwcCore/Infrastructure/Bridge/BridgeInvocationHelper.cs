@@ -9,7 +9,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using RalvoTo.Xwc.Core.BridgeModules;
 using RalvoTo.Xwc.Core.Infrastructure.Bridge;
-using RalvoTo.Xwc.Core.Infrastructure.Extensions;
 using RalvoTo.Xwc.Core.Models.BridgeModules.Content;
 using RalvoTo.Xwc.Core.Models.Internals;
 using Newtonsoft.Json;
@@ -50,6 +49,7 @@ namespace RalvoTo.Xwc.Core.Infrastructure.Bridge
 
             XwcContext.CloudConfigManager.CloudConfigUpdateAvailable +=
                 (sender, config) => EventRouteCloudConfigUpdateAvailable();
+            GetEventInvoker<ModNetworkEvents>(); // routes connectivity changes
         }
 
         private static string GetSerializedResponse(IBridgeDataResponse response)

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Timers;
 using RalvoTo.Xwc.Core.Infrastructure.Bridge;
 using RalvoTo.Xwc.Core.Infrastructure.Content;
-using RalvoTo.Xwc.Core.Infrastructure.Services;
 using RalvoTo.Xwc.Core.Models;
 using RalvoTo.Xwc.Core.Models.BridgeModules.Content;
 using RalvoTo.Xwc.Core.Models.BridgeModules.ContentPack;
@@ -122,7 +121,7 @@ namespace RalvoTo.Xwc.Core.BridgeModules
             }
 
             var fileId = $"{pack.MediaId}-{pack.PackId}";
-            var path = FileType.XamContentPack.FilePath(fileId: fileId);
+            var path = FileType.XamContentPack.FilePath(name: fileId);
             Logger.Info($@"cleanup removal of: {path}", LogSource);
             File.Delete(path);
             pack.LoadedInfo = null;

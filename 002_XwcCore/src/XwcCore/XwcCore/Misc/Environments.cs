@@ -39,7 +39,7 @@ namespace RalvoTo.Xwc.Core.Misc
             }
 
             XwcContext.Environmet = environment;
-            if ((environment == KnownEnvironment.Unknown) && !throwForUnknown)
+            if ((environment == KnownEnvironment.Unknown) && throwForUnknown)
                 throw new Exception("unknown or missing environment");
             if ((environment == KnownEnvironment.Custom) && !acceptCustom)
                 throw new Exception($"custom environment '{text}' passed, but not accepted");

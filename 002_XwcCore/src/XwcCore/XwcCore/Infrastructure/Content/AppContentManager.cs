@@ -138,7 +138,7 @@ namespace RalvoTo.Xwc.Core.Infrastructure.Content
             if (!hasNetwork && XwcContext.LocalConfig.ZipContentActive == null)
             {
                 Logger.Info("no network and no zip content available, showing boot or bundled content", LogSource);
-                return hasBundledContent ? ServedContentType.BundledContent : ServedContentType.BootContent;
+                return hasBundledContent ? ServedContentType.BundledContent : ServedContentType.Boot;
             }
 
             var hasUpdatedConfig = hasNetwork && await CloudConfigManager.TryGetCloudConfig();
@@ -147,8 +147,8 @@ namespace RalvoTo.Xwc.Core.Infrastructure.Content
             Logger.Trace($"startup type determination result: offlineAvailable = {offlineAvailable}, offlineType = {offlineType?.ToString() ?? "none"}, hasNetwork = {hasNetwork}, pendingUpdates = {pendingUpdates}", LogSource);
 
             var res = !hasUpdatedConfig && !pendingUpdates
-                ? (offlineType ?? ServedContentType.BootContent)
-                : (hasBundledContent && offlineType.HasValue ? offlineType.Value : ServedContentType.BootContent);
+                ? (offlineType ?? ServedContentType.Boot)
+                : (hasBundledContent && offlineType.HasValue ? offlineType.Value : ServedContentType.Boot);
             Logger.Info($"content to serve: {res}", LogSource);
             return res;
         }

@@ -17,7 +17,7 @@ namespace RalvoTo.Xwc.Core.Infrastructure.Logging
         
         internal static void EnsureDebugLoggerIsRegistered()
         {
-            if (!EntryPoint.XwcContext.Settings.EnableDebugLogging)
+            if (!XwcContext.Settings.EnableDebugLogging)
             {
                 return;
             }

@@ -1,7 +1,6 @@
 using EmbedIO;
 using EmbedIO.Files;
 using RalvoTo.Xwc.Core.BridgeModules;
-using RalvoTo.Xwc.Core.EntryPoint;
 using RalvoTo.Xwc.Core.Infrastructure.Telmeno;
 using RalvoTo.Xwc.Core.Infrastructure.Content;
 using RalvoTo.Xwc.Core.Models.BridgeModules.ContentPack;

@@ -1,9 +1,8 @@
-using RalvoTo.Xwc.Core.EntryPoint;
 using RalvoTo.Xwc.Core.Models.Settings;
 using Swan.Logging;
 using System;
 using Xamarin.Forms;
-using static RalvoTo.Xwc.Core.EntryPoint.XwcContext;
+using static RalvoTo.Xwc.Core.XwcContext;
 
 namespace RalvoTo.Xwc.Core.Infrastructure.WebHost
 {

@@ -9,7 +9,7 @@ namespace RalvoTo.Xwc.Core.Infrastructure.WebHost
         public const string DefaultPrefix = "/xwc/telmeno/";
 
         public TelmenoReverseProxy(string prefix = DefaultPrefix)
-            : base(baseAddress: TelmenoProxy.BaseAddress)
+            : base(null, TelmenoProxy.BaseAddress)
         {
             StripPathPrefix = prefix;
 

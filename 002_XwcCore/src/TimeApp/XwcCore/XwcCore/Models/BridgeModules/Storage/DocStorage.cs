@@ -16,14 +16,14 @@ namespace RalvoTo.Xwc.Core.Models.BridgeModules.Storage
             DisplayName      = kv.DisplayName;
             Raw              = kv.Raw;
             Type             = DocType.DocStore;
-            Created          = $"{kv.CreateDate.ToUniversalTime():O.fff}Z";
+            Created          = $"{kv.CreateDate.ToUniversalTime():yyyy-MM-ddTHH:mm:ss.fff}Z";
             Metadata         = kv.Metadata;
             DataType         = kv.DataType;
             UseBiometrics    = kv.UseBiometrics;
             UsePinCode       = kv.UsePinCode;
 
             if (kv.ModifiedDate.HasValue)
-                Modified = $"{kv.ModifiedDate.Value.ToUniversalTime():0.fff}Z";
+                Modified = $"{kv.ModifiedDate.Value.ToUniversalTime():yyyy-MM-ddTHH:mm:ss.fff}Z";
         }
 
         [JsonProperty("created", DefaultValueHandling = DefaultValueHandling.Ignore)] public string Created { get; set; }
@@ -41,7 +41,7 @@ namespace RalvoTo.Xwc.Core.Models.BridgeModules.Storage
         public void UpdateStored(KeyValueDocStore kv)
         {
             kv.ModifiedDate     = DateTime.UtcNow;
-            Modified            = $"{kv.ModifiedDate.Value.ToUniversalTime():0.fff}Z";
+            Modified            = $"{kv.ModifiedDate.Value.ToUniversalTime():yyyy-MM-ddTHH:mm:ss.fff}Z";
 
             kv.UniqueName       = UniqueName;
             kv.DisplayName      = DisplayName;

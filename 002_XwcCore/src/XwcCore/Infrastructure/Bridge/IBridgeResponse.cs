@@ -1,0 +1,6 @@
+namespace RalvoTo.Xwc.Core.Infrastructure.Bridge
+{
+    public interface IBridgeResponse
+    {
+    }
+}

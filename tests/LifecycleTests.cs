@@ -1,0 +1,113 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using RalvoTo.Xwc.Core;
+using RalvoTo.Xwc.Core.Misc;
+using Xunit;
+
+namespace Xwc.Tests
+{
+    [Collection("app")]
+    public class LifecycleTests
+    {
+        private readonly AppFixture _app;
+
+        public LifecycleTests(AppFixture app)
+        {
+            _app = app;
+        }
+
+        [Fact]
+        public void Start_LoadsTheBootPageFromTheLocalServerAndInitializesTheAndroidBinding()
+        {
+            var firstLoad = _app.Lines.First(l => l.StartsWith("load: "));
+
+            Assert.StartsWith($"load: {_app.AppUrl}/index.html?__xwcTicks=", firstLoad);
+            Assert.EndsWith("200 \"Bildpreisliste\"", firstLoad);
+            _app.WaitFor($"window.AppBridge.msgToMobileInit('android:binding', {XwcContext.Port})");
+            Assert.Equal(KnownEnvironment.Development, XwcContext.Environmet);
+        }
+
+        [Fact]
+        public async Task PauseAndResume_StopTheServerAndComeBackWithTheSameContentAndNewerConfig()
+        {
+            var before = await _app.Http.GetStringAsync(_app.AppUrl + "/");
+            var version = _app.PublishConfig();
+            var mark = _app.Mark();
+
+            _app.Device.Execute("pause");
+            _app.WaitFor("msgToMobileWithEvent(\"AppStateWillPause\"", mark);
+            await Assert.ThrowsAsync<HttpRequestException>(() => _app.Http.GetStringAsync(_app.AppUrl + "/"));
+
+            _app.Device.Execute("resume");
+            _app.WaitFor("msgToMobileWithEvent(\"AppStateDidResume\"", mark);
+            Assert.Equal(before, await _app.Http.GetStringAsync(_app.AppUrl + "/"));
+            Assert.Equal(version, _app.Event("ContentUpdateAvailable", mark)["info"]!.Value<int>("version"));
+        }
+
+        [Fact]
+        public void StateCheck_ShowsTheHudWhileStartingAndReloadsThePageWhenTheBridgeIsNotBackAfterResume()
+        {
+            Assert.Contains("log: AndHUD: show", _app.Lines);
+
+            var mark = _app.Mark();
+            _app.Device.Execute("pause");
+            _app.WaitFor("log: AndHUD: dismiss", mark);
+            _app.Device.Execute("resume");
+            _app.WaitFor("msgToMobileWithEvent(\"AppStateDidResume\"", mark);
+            _app.WaitFor("load: ", mark);
+        }
+
+        [Fact]
+        public async Task BootContent_ServesEmbeddedResourcesWithTheAngularFallback()
+        {
+            Assert.EndsWith("200 \"Bildpreisliste\"", _app.RestartWith(1));
+
+            var index = await _app.Http.GetStringAsync(_app.AppUrl + "/index.html");
+            Assert.Equal(index, await _app.Http.GetStringAsync(_app.AppUrl + "/"));
+            Assert.Equal(index, await _app.Http.GetStringAsync(_app.AppUrl + "/prices/frames"));
+            Assert.Equal(404, (int)(await _app.Http.GetAsync(_app.AppUrl + "/missing.js")).StatusCode);
+        }
+
+        [Fact]
+        public void RestartWithContent_LoadsEachContentType()
+        {
+            _app.DownloadZip();
+
+            Assert.EndsWith("200 \"XWC development\"", _app.RestartWith(0));
+            Assert.EndsWith("200 \"Bildpreisliste\"", _app.RestartWith(1));
+            Assert.EndsWith("200 \"XWC boot\"", _app.RestartWith(2));
+            Assert.EndsWith("200 \"Bildpreisliste cloud\"", _app.RestartWith(3));
+            Assert.EndsWith("200 \"Bildpreisliste v2\"", _app.RestartWith(4));
+            Assert.EndsWith("200 \"Bildpreisliste (offline)\"", _app.RestartWith(5));
+        }
+
+        [Fact]
+        public void Warnings_ReachTheFrontEndConsole()
+        {
+            var mark = _app.Mark();
+            _app.Call("FapGetRemoteFiles", $"{{\"cacheBehaviour\":\"bogus\",\"files\":[\"{_app.ServerUrl}/files/note.txt\"]}}");
+
+            Assert.Equal("[Warning] unknown cache behaviour `bogus`", _app.Event("ConsoleLogRequest", mark)["__primitive"]!.ToString());
+        }
+
+        [Fact]
+        public void Environment_ComesFromTheManifestAndUnknownOrCustomOnesAreRefused()
+        {
+            Assert.Equal("development", _app.Call("GetRuntimeEnvironment").Value.ToString());
+            try
+            {
+                Assert.Equal(KnownEnvironment.StagingCustomer, Environments.ToKnownEnvironment(" Staging "));
+                Assert.Equal(KnownEnvironment.Unknown, Environments.ToKnownEnvironment(null, throwForUnknown: false));
+                Assert.Throws<Exception>(() => Environments.ToKnownEnvironment(null));
+                Assert.Throws<Exception>(() => Environments.ToKnownEnvironment("acme"));
+                Assert.Equal(KnownEnvironment.Custom, Environments.ToKnownEnvironment("acme", acceptCustom: true));
+            }
+            finally
+            {
+                Environments.ToKnownEnvironment("development");
+            }
+        }
+    }
+}
