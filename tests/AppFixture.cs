@@ -72,6 +72,9 @@ namespace Xwc.Tests
 
         public int Mark() => Lines.Length;
 
+        // the id of the last call
+        public string LastId => _nextId.ToString();
+
         public Reply Call(string method, string json = null)
         {
             var id = Interlocked.Increment(ref _nextId).ToString();
@@ -139,6 +142,8 @@ namespace Xwc.Tests
             Assert.Equal(1, Call("UpdateZipContent").Data.Value<int>("status"));
             Event("ContentDownloadProgress", mark, e => e.Value<int>("status") == 4);
         }
+
+        public void Login() => Assert.Equal(true, Call("ClientAuthValidateLogin", $"{{\"sessionToken\":\"{SessionToken}\",\"store\":true}}").Value.Value<bool>());
 
         public void Dispose()
         {

@@ -55,7 +55,9 @@ namespace RalvoTo.Xwc.Core.Infrastructure
                         }
 
                         _dataLock.WaitOne();
-                        _queueActive = false;
+                        _queueActive = _tasks.Count > 0; // enqueued after the check above: go on
+                        if (_queueActive)
+                            _waitLock.Release();
                         _dataLock.Release();
                     }
                 });

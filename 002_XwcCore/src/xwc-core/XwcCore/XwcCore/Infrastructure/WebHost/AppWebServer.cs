@@ -81,7 +81,7 @@ namespace RalvoTo.Xwc.Core.Infrastructure.WebHost
 
                 Thread.Sleep(250);
 
-                _previousContentType = ServedContentType.Boot;
+                _previousPort = null; // a restart is no resume: the web view loads the new content
                 Logger.Info($"(restart) starting for content type {Enum.GetName(typeof(ServedContentType), contentType)}", LogSource);
                 await Device.InvokeOnMainThreadAsync(() => StartWebServer(contentType));
             });
