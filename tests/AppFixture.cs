@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Threading;
 using AndroidHost;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RalvoTo.Xwc.Core;
 using Xunit;
@@ -39,7 +40,16 @@ namespace Xwc.Tests
             Device = new AndroidDevice(Storage, Record);
             Device.Launch();
             WaitFor("msgToMobileInit");
+
+            // the device loses its network for a moment once the app runs
+            Device.Execute("network none");
+            Device.Execute("network internet");
+            WaitFor("msgToMobileWithEvent(\"PkNetworkStateChanged\", true, \"\", {\"__primitive\":\"lan\"})");
+            StartLines = Lines;
         }
+
+        // what the device printed while starting
+        public string[] StartLines { get; }
 
         public string ServerFolder { get; }
 
@@ -72,6 +82,31 @@ namespace Xwc.Tests
 
         public int Mark() => Lines.Length;
 
+        // pauses the app and waits until its server refuses connections
+        public void Pause()
+        {
+            var mark = Mark();
+            Device.Execute("pause");
+            WaitFor("msgToMobileWithEvent(\"AppStateWillPause\"", mark);
+            for (var deadline = DateTime.UtcNow.AddSeconds(20); ; Thread.Sleep(100))
+            {
+                try
+                {
+                    Http.GetAsync(AppUrl, new CancellationTokenSource(1000).Token).Wait();
+                }
+                catch (AggregateException e) when (e.InnerException is HttpRequestException)
+                {
+                    return;
+                }
+                catch (AggregateException)
+                {
+                    // no answer: still stopping
+                }
+
+                Assert.True(DateTime.UtcNow < deadline, "the app's server did not stop");
+            }
+        }
+
         // the id of the last call
         public string LastId => _nextId.ToString();
 
@@ -83,17 +118,17 @@ namespace Xwc.Tests
             return ReplyTo(id, mark);
         }
 
-        public Reply ReplyTo(string id, int from)
+        public Reply ReplyTo(string id, int from, string containing = "")
         {
-            var match = DataReply.Match(WaitFor($"msgToMobileWithData(\"{id}\",", from));
+            var match = DataReply.Match(WaitFor($"msgToMobileWithData(\"{id}\",", from, line => line.Contains(containing)));
             return new Reply(match.Groups["ok"].Value == "true", int.Parse(match.Groups["status"].Value),
-                match.Groups["data"].Success ? JToken.Parse(match.Groups["data"].Value) : null);
+                match.Groups["data"].Success ? Parse(match.Groups["data"].Value) : null);
         }
 
         // the data of the first event of that name after the mark
         public JToken Event(string name, int from, Func<JToken, bool> match = null) =>
-            JToken.Parse(Regex.Match(WaitFor($"msgToMobileWithEvent(\"{name}\"", from,
-                line => match == null || match(JToken.Parse(Regex.Match(line, @", (\{.*\}|null)\)$").Groups[1].Value))), @", (\{.*\}|null)\)$").Groups[1].Value);
+            Parse(Regex.Match(WaitFor($"msgToMobileWithEvent(\"{name}\"", from,
+                line => match == null || match(Parse(Regex.Match(line, @", (\{.*\}|null)\)$").Groups[1].Value))), @", (\{.*\}|null)\)$").Groups[1].Value);
 
         public string WaitFor(string text, int from = 0, Func<string, bool> match = null)
         {
@@ -117,7 +152,9 @@ namespace Xwc.Tests
         {
             var mark = Mark();
             Assert.Equal(1, Call("AppRestartWithContent", $"{{\"content\":{contentType}}}").Status);
-            return WaitFor("load: ", mark);
+            var load = WaitFor("load: ", mark);
+            Assert.DoesNotContain(Lines.Skip(mark), l => l.Contains("AppStateDidResume"));
+            return load;
         }
 
         // publishes a newer cloud config (with a newer zip if asked) and returns its version
@@ -143,7 +180,11 @@ namespace Xwc.Tests
             Event("ContentDownloadProgress", mark, e => e.Value<int>("status") == 4);
         }
 
-        public void Login() => Assert.Equal(true, Call("ClientAuthValidateLogin", $"{{\"sessionToken\":\"{SessionToken}\",\"store\":true}}").Value.Value<bool>());
+        // the JSON as the front end gets it: dates stay strings
+        public static JToken Parse(string json) =>
+            JsonConvert.DeserializeObject<JToken>(json, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
+
+        public void Login() => Assert.True(Call("ClientAuthValidateLogin", $"{{\"sessionToken\":\"{SessionToken}\",\"store\":true}}").Value.Value<bool>());
 
         public void Dispose()
         {

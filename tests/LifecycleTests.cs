@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using System.Net.Http;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using RalvoTo.Xwc.Core;
 using RalvoTo.Xwc.Core.Misc;
@@ -21,11 +21,10 @@ namespace Xwc.Tests
         [Fact]
         public void Start_LoadsTheBootPageFromTheLocalServerAndInitializesTheAndroidBinding()
         {
-            var firstLoad = _app.Lines.First(l => l.StartsWith("load: "));
+            var firstLoad = Regex.Match(_app.StartLines.First(l => l.StartsWith("load: ")), @"^load: http://localhost:(\d+)/index\.html\?__xwcTicks=\d+ 200 ""Bildpreisliste""$");
 
-            Assert.StartsWith($"load: {_app.AppUrl}/index.html?__xwcTicks=", firstLoad);
-            Assert.EndsWith("200 \"Bildpreisliste\"", firstLoad);
-            _app.WaitFor($"window.AppBridge.msgToMobileInit('android:binding', {XwcContext.Port})");
+            Assert.True(firstLoad.Success);
+            Assert.Contains($"js: if (window.AppBridge) window.AppBridge.msgToMobileInit('android:binding', {firstLoad.Groups[1].Value})", _app.StartLines);
             Assert.Equal(KnownEnvironment.Development, XwcContext.Environmet);
         }
 
@@ -36,9 +35,7 @@ namespace Xwc.Tests
             var version = _app.PublishConfig();
             var mark = _app.Mark();
 
-            _app.Device.Execute("pause");
-            _app.WaitFor("msgToMobileWithEvent(\"AppStateWillPause\"", mark);
-            await Assert.ThrowsAsync<HttpRequestException>(() => _app.Http.GetStringAsync(_app.AppUrl + "/"));
+            _app.Pause();
 
             _app.Device.Execute("resume");
             _app.WaitFor("msgToMobileWithEvent(\"AppStateDidResume\"", mark);
@@ -49,11 +46,11 @@ namespace Xwc.Tests
         [Fact]
         public void StateCheck_ShowsTheHudWhileStartingAndReloadsThePageWhenTheBridgeIsNotBackAfterResume()
         {
-            Assert.Contains("log: AndHUD: show", _app.Lines);
+            Assert.Contains("log: AndHUD: show", _app.StartLines);
 
             var mark = _app.Mark();
-            _app.Device.Execute("pause");
-            _app.WaitFor("log: AndHUD: dismiss", mark);
+            _app.Pause();
+            Assert.Contains("log: AndHUD: dismiss", _app.Lines.Skip(mark));
             _app.Device.Execute("resume");
             _app.WaitFor("msgToMobileWithEvent(\"AppStateDidResume\"", mark);
             _app.WaitFor("load: ", mark);

@@ -172,7 +172,7 @@ namespace EmbedIO
             _listener.Start();
             Net.EndPointManager.Add(_listener);
             SetState(WebServerState.Listening);
-            using (cancellationToken.Register(() => _listener.Stop()))
+            using (cancellationToken.Register(StopListening))
             {
                 while (!cancellationToken.IsCancellationRequested)
                 {
@@ -191,11 +191,11 @@ namespace EmbedIO
             }
 
             SetState(WebServerState.Stopping);
-            _listener.Close();
+            StopListening();
             SetState(WebServerState.Stopped);
         }
 
-        public void Dispose() => _listener.Close();
+        public void Dispose() => StopListening();
 
         private async Task HandleContextAsync(HttpContextImpl context)
         {
@@ -224,6 +224,19 @@ namespace EmbedIO
             }
 
             await context.CloseAsync();
+        }
+
+        // HttpListener may throw when it is closed while it answers a request
+        private void StopListening()
+        {
+            try
+            {
+                _listener.Close();
+            }
+            catch (Exception e)
+            {
+                $"closing the listener failed: {e.Message}".Warn(nameof(WebServer));
+            }
         }
 
         private void SetState(WebServerState state)

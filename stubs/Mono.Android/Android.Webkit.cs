@@ -36,7 +36,8 @@ namespace Android.Webkit
 
     public class WebView
     {
-        private static readonly HttpClient Http = new HttpClient();
+        // a page load keeps no connection open to the app's server, which stops and starts again on its port
+        private static readonly HttpClient Http = new HttpClient { DefaultRequestHeaders = { ConnectionClose = true } };
         private WebViewClient _client;
 
         public WebView(Context context)
