@@ -133,19 +133,16 @@ namespace Xwc.Tests
         [Fact]
         public void Permissions_AreUnknownUntilRequestedAndThenGranted()
         {
-            foreach (var permission in new[] { "Media", "Microphone" })
+            Assert.Equal(0, _app.Call("AppGetMediaPermissionState").Value.Value<int>());
+            foreach (var permission in new[] { "Camera", "Media", "Microphone", "Photos" })
             {
-                Assert.Equal(0, _app.Call($"AppGet{permission}PermissionState").Value.Value<int>());
                 Assert.Equal(1, _app.Call($"AppRequest{permission}Permission").Value.Value<int>());
                 Assert.Equal(1, _app.Call($"AppGet{permission}PermissionState").Value.Value<int>());
             }
-
-            Assert.Equal(1, _app.Call("AppRequestCameraPermission").Value.Value<int>());
-            Assert.Equal(1, _app.Call("AppRequestPhotosPermission").Value.Value<int>());
         }
 
         [Fact]
-        public void Media_PhotosBecomeJpegsInTheCacheAndTheCameraRollAndVideosAreCopied()
+        public void Media_PhotosBecomeJpegsAndVideosAreCopiedToTheCacheAndTheCameraRoll()
         {
             var picture = Path.Combine(_app.Storage, "Frame.PNG");
             using (var image = new Image<Rgba32>(8, 8))
@@ -165,6 +162,9 @@ namespace Xwc.Tests
             _app.Device.Execute($"pick {video}");
             Assert.Equal("clip.mp4", _app.Call("MediaPickVideo").Data.Value<string>("fileRef"));
             Assert.Equal("moving frames", File.ReadAllText(Path.Combine(Cache, "clip.mp4")));
+            _app.Device.Execute($"pick {video}");
+            _app.Call("MediaCaptureVideo", "{\"saveToCameraRoll\":true}");
+            Assert.Equal("moving frames", File.ReadAllText(Path.Combine(_app.Storage, "sdcard", "Movies", "clip.mp4")));
 
             Assert.Equal(new Reply(true, -14, null), _app.Call("MediaPickPhoto"));
         }

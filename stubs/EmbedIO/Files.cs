@@ -40,7 +40,6 @@ namespace EmbedIO.Files
     public class FileModule : WebModuleBase, IDisposable, IMimeTypeProvider
     {
         private readonly ConcurrentDictionary<string, byte[]> _cache = new ConcurrentDictionary<string, byte[]>();
-        private bool _started;
 
         public FileModule(string baseRoute, IFileProvider provider)
             : base(baseRoute)
@@ -56,10 +55,9 @@ namespace EmbedIO.Files
 
         public bool ContentCaching { get; set; }
 
-        // settings are fixed from here on
+        // there is nothing to prepare before the first request
         public void OnLazyStart()
         {
-            _started = true;
         }
 
         public void Dispose() => (Provider as IDisposable)?.Dispose();
@@ -82,9 +80,6 @@ namespace EmbedIO.Files
 
         protected override async Task OnRequestAsync(IHttpContext context)
         {
-            if (!_started)
-                OnLazyStart();
-
             var path = context.RequestedPath;
             var info = path.EndsWith("/") && DefaultDocument != null
                 ? Provider.MapUrlPath(path + DefaultDocument, this)
