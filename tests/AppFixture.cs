@@ -127,8 +127,9 @@ namespace Xwc.Tests
 
         // the data of the first event of that name after the mark
         public JToken Event(string name, int from, Func<JToken, bool> match = null) =>
-            Parse(Regex.Match(WaitFor($"msgToMobileWithEvent(\"{name}\"", from,
-                line => match == null || match(Parse(Regex.Match(line, @", (\{.*\}|null)\)$").Groups[1].Value))), @", (\{.*\}|null)\)$").Groups[1].Value);
+            EventData(WaitFor($"msgToMobileWithEvent(\"{name}\"", from, line => match == null || match(EventData(line))));
+
+        public static JToken EventData(string line) => Parse(Regex.Match(line, @", (\{.*\}|null)\)$").Groups[1].Value);
 
         public string WaitFor(string text, int from = 0, Func<string, bool> match = null)
         {

@@ -111,7 +111,7 @@ namespace Xwc.Tests
         public void Connectivity_IsReportedAndItsChangesSent()
         {
             Assert.Equal(new[] { "offline", "lan" }, _app.StartLines.Where(l => l.Contains("PkNetworkStateChanged"))
-                .Select(l => AppFixture.Parse(l.Substring(l.IndexOf('{')).TrimEnd(')'))["__primitive"]!.ToString()));
+                .Select(l => AppFixture.EventData(l)["__primitive"]!.ToString()));
             Assert.Equal("lan", _app.Call("PkGetInternetConnection").Value.ToString());
 
             var mark = _app.Mark();
