@@ -16,25 +16,18 @@ namespace EmbedIO.Files
 
     public sealed class MappedResourceInfo
     {
-        private MappedResourceInfo(string path, string name, long length, string contentType)
+        private MappedResourceInfo(string path, string contentType)
         {
             Path = path;
-            Name = name;
-            Length = length;
             ContentType = contentType;
         }
 
         // what the provider opens
         public string Path { get; }
 
-        public string Name { get; }
-
-        public long Length { get; }
-
         public string ContentType { get; }
 
-        public static MappedResourceInfo ForFile(string path, string name, long length, string contentType) =>
-            new MappedResourceInfo(path, name, length, contentType);
+        public static MappedResourceInfo ForFile(string path, string contentType) => new MappedResourceInfo(path, contentType);
     }
 
     public class FileModule : WebModuleBase, IDisposable, IMimeTypeProvider
@@ -119,10 +112,9 @@ namespace EmbedIO.Files
         public MappedResourceInfo MapUrlPath(string urlPath, IMimeTypeProvider mimeTypeProvider)
         {
             var name = _pathPrefix + urlPath.Replace('/', '.');
-            using var stream = _assembly.GetManifestResourceStream(name);
-            return stream == null
+            return _assembly.GetManifestResourceInfo(name) == null
                 ? null
-                : MappedResourceInfo.ForFile(name, Path.GetFileName(urlPath), stream.Length, mimeTypeProvider.GetMimeType(Path.GetExtension(urlPath)));
+                : MappedResourceInfo.ForFile(name, mimeTypeProvider.GetMimeType(Path.GetExtension(urlPath)));
         }
 
         public Stream OpenFile(string path) => _assembly.GetManifestResourceStream(path);
@@ -141,7 +133,7 @@ namespace EmbedIO.Files
         {
             var path = Path.GetFullPath(Path.Combine(_root, urlPath.TrimStart('/')));
             return path.StartsWith(_root + Path.DirectorySeparatorChar, StringComparison.Ordinal) && File.Exists(path)
-                ? MappedResourceInfo.ForFile(path, Path.GetFileName(path), new FileInfo(path).Length, mimeTypeProvider.GetMimeType(Path.GetExtension(path)))
+                ? MappedResourceInfo.ForFile(path, mimeTypeProvider.GetMimeType(Path.GetExtension(path)))
                 : null;
         }
 

@@ -37,13 +37,10 @@ namespace EmbedIO
 
     public class WebServerStateChangedEventArgs : EventArgs
     {
-        internal WebServerStateChangedEventArgs(WebServerState oldState, WebServerState newState)
+        internal WebServerStateChangedEventArgs(WebServerState newState)
         {
-            OldState = oldState;
             NewState = newState;
         }
-
-        public WebServerState OldState { get; }
 
         public WebServerState NewState { get; }
     }
@@ -241,9 +238,8 @@ namespace EmbedIO
 
         private void SetState(WebServerState state)
         {
-            var oldState = State;
             State = state;
-            StateChanged?.Invoke(this, new WebServerStateChangedEventArgs(oldState, state));
+            StateChanged?.Invoke(this, new WebServerStateChangedEventArgs(state));
         }
     }
 }

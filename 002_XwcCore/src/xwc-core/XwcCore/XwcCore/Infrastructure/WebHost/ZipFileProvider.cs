@@ -29,8 +29,7 @@ namespace RalvoTo.Xwc.Core.Infrastructure.WebHost
             if (entry == null || string.IsNullOrEmpty(entry.Name))
                 return null;
 
-            return MappedResourceInfo.ForFile(entry.FullName, entry.Name, entry.Length,
-                mimeTypeProvider.GetMimeType(Path.GetExtension(entry.Name)));
+            return MappedResourceInfo.ForFile(entry.FullName, mimeTypeProvider.GetMimeType(Path.GetExtension(entry.Name)));
         }
 
         public Stream OpenFile(string path)
