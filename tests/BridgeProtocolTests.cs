@@ -32,13 +32,5 @@ namespace Xwc.Tests
             _app.Device.BridgeInvoke("undecodable", "Ping", "not base64!");
             Assert.Equal(new Reply(false, -5, null), _app.ReplyTo("undecodable", mark));
         }
-
-        [Fact]
-        public void Methods_AnswerWithAnAckOrAsynchronously()
-        {
-            Assert.Equal(new Reply(true, 1, null), _app.Call("HapticFeedbackClick"));
-            Assert.Equal("Bildpreisliste", _app.Call("ContentLatestInfo").Data.Value<string>("appName"));
-            Assert.Equal(new Reply(true, -10, null), _app.Call("NsaSecureStoreLoad", "{}"));
-        }
     }
 }

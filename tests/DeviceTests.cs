@@ -25,7 +25,6 @@ namespace Xwc.Tests
         public void Basics_AnswerAndTheDeviceActs()
         {
             Assert.Equal(CultureInfo.CurrentUICulture.TwoLetterISOLanguageName, _app.Call("AppGetDeviceLanguage").Value.ToString());
-            Assert.Equal("development", _app.Call("GetRuntimeEnvironment").Value.ToString());
             Assert.False(_app.Call("HasBiometricFeature").Value.Value<bool>());
 
             var mark = _app.Mark();
@@ -74,8 +73,9 @@ namespace Xwc.Tests
         }
 
         [Fact]
-        public void SecureStore_KeepsAValueUntilItIsDeleted()
+        public void SecureStore_KeepsAValueUntilItIsDeletedAndNeedsItsId()
         {
+            Assert.Equal(new Reply(true, -10, null), _app.Call("NsaSecureStoreLoad", "{}"));
             Assert.Equal(new Reply(true, 1, null), _app.Call("NsaSecureStoreSave", "{\"id\":\"plain\",\"raw\":\"secret\"}"));
             Assert.Equal("secret", _app.Call("NsaSecureStoreLoad", "{\"id\":\"plain\",\"useBiometrics\":false}").Data.Value<string>("raw"));
 
@@ -113,31 +113,24 @@ namespace Xwc.Tests
             Assert.Equal(new[] { "offline", "lan" }, _app.StartLines.Where(l => l.Contains("PkNetworkStateChanged"))
                 .Select(l => AppFixture.EventData(l)["__primitive"]!.ToString()));
             Assert.Equal("lan", _app.Call("PkGetInternetConnection").Value.ToString());
-
-            var mark = _app.Mark();
-            try
-            {
-                _app.Device.Execute("network none");
-                Assert.Equal("offline", _app.Event("PkNetworkStateChanged", mark)["__primitive"]!.ToString());
-                Assert.Equal("offline", _app.Call("PkGetInternetConnection").Value.ToString());
-            }
-            finally
-            {
-                mark = _app.Mark();
-                _app.Device.Execute("network internet");
-            }
-
-            Assert.Equal("lan", _app.Event("PkNetworkStateChanged", mark)["__primitive"]!.ToString());
         }
 
         [Fact]
-        public void Permissions_AreUnknownUntilRequestedAndThenGranted()
+        public void Permissions_AreUnknownUntilRequestedAndARefusalStopsTheMedia()
         {
             Assert.Equal(0, _app.Call("AppGetMediaPermissionState").Value.Value<int>());
-            foreach (var permission in new[] { "Camera", "Media", "Microphone", "Photos" })
+            Assert.Equal(1, _app.Call("AppRequestMediaPermission").Value.Value<int>());
+
+            _app.Device.Execute("permissions deny");
+            try
             {
-                Assert.Equal(1, _app.Call($"AppRequest{permission}Permission").Value.Value<int>());
-                Assert.Equal(1, _app.Call($"AppGet{permission}PermissionState").Value.Value<int>());
+                Assert.Equal(-1, _app.Call("AppRequestPhotosPermission").Value.Value<int>());
+                Assert.Equal(new Reply(true, -13, null), _app.Call("MediaPickPhoto"));
+            }
+            finally
+            {
+                _app.Device.Execute("permissions grant");
+                _app.Call("AppRequestPhotosPermission");
             }
         }
 

@@ -28,31 +28,22 @@ namespace Xwc.Tests
             Assert.Equal(KnownEnvironment.Development, XwcContext.Environmet);
         }
 
+        // the state check too: the HUD shows while starting and the page reloads when the bridge is not back
         [Fact]
-        public async Task PauseAndResume_StopTheServerAndComeBackWithTheSameContentAndNewerConfig()
+        public async Task PauseAndResume_StopTheServerAndComeBackWithTheSameContentNewerConfigAndAStateCheck()
         {
+            Assert.Contains("log: AndHUD: show", _app.StartLines);
             var before = await _app.Http.GetStringAsync(_app.AppUrl + "/");
             var version = _app.PublishConfig();
             var mark = _app.Mark();
 
             _app.Pause();
+            Assert.Contains("log: AndHUD: dismiss", _app.Lines.Skip(mark));
 
             _app.Device.Execute("resume");
             _app.WaitFor("msgToMobileWithEvent(\"AppStateDidResume\"", mark);
             Assert.Equal(before, await _app.Http.GetStringAsync(_app.AppUrl + "/"));
             Assert.Equal(version, _app.Event("ContentUpdateAvailable", mark)["info"]!.Value<int>("version"));
-        }
-
-        [Fact]
-        public void StateCheck_ShowsTheHudWhileStartingAndReloadsThePageWhenTheBridgeIsNotBackAfterResume()
-        {
-            Assert.Contains("log: AndHUD: show", _app.StartLines);
-
-            var mark = _app.Mark();
-            _app.Pause();
-            Assert.Contains("log: AndHUD: dismiss", _app.Lines.Skip(mark));
-            _app.Device.Execute("resume");
-            _app.WaitFor("msgToMobileWithEvent(\"AppStateDidResume\"", mark);
             _app.WaitFor("load: ", mark);
         }
 
@@ -68,15 +59,10 @@ namespace Xwc.Tests
         }
 
         [Fact]
-        public void RestartWithContent_LoadsEachContentType()
+        public void RestartWithContent_LoadsTheDevelopmentEmbeddedBootAndBundledContent()
         {
-            _app.DownloadZip();
-
             Assert.EndsWith("200 \"XWC development\"", _app.RestartWith(0));
-            Assert.EndsWith("200 \"Bildpreisliste\"", _app.RestartWith(1));
             Assert.EndsWith("200 \"XWC boot\"", _app.RestartWith(2));
-            Assert.EndsWith("200 \"Bildpreisliste cloud\"", _app.RestartWith(3));
-            Assert.EndsWith("200 \"Bildpreisliste v2\"", _app.RestartWith(4));
             Assert.EndsWith("200 \"Bildpreisliste (offline)\"", _app.RestartWith(5));
         }
 

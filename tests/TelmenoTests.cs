@@ -35,13 +35,10 @@ namespace Xwc.Tests
             Assert.Equal("bildpreisliste-android", keys.Value<string>("clientKey"));
             Assert.True(Guid.TryParse(keys.Value<string>("deviceId"), out _));
 
-            _app.Call("ClientAuthLogout");
+            Assert.Equal(new Reply(true, 1, null), _app.Call("ClientAuthLogout"));
             Assert.Equal(new Reply(true, -304, null), _app.Call("ClientAuthLoadSession", "{}"));
             _app.Login();
             Assert.True(_app.Call("ClientAuthLoadSession", "{\"useBiometrics\":false}").Value.Value<bool>());
-
-            Assert.Equal(new Reply(true, 1, null), _app.Call("ClientAuthLogout"));
-            Assert.Equal(new Reply(true, -304, null), _app.Call("ClientAuthLoadSession", "{}"));
         }
 
         [Fact]

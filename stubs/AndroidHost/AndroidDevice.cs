@@ -5,6 +5,7 @@
 //   network none|internet         switches the connectivity
 //   pick <file>                   the file the user picks or takes next
 //   biometrics none|ok|fail       no sensor, a sensor accepting the user, a sensor rejecting the user
+//   permissions grant|deny        the user's answer to the permission requests that follow (grant at the start)
 //   quit
 // It prints each script the web view evaluates ("js: ", AppBridge data decoded), each page load ("load: ")
 // and the device log ("log: ").
@@ -95,6 +96,9 @@ namespace AndroidHost
                     break;
                 case "biometrics" when words.Length == 2:
                     DeviceFingerprint.Sensor = words[1] == "none" ? null : words[1] == "ok";
+                    break;
+                case "permissions" when words.Length == 2:
+                    Permissions.Grant = words[1] == "grant";
                     break;
                 case "quit":
                     return false;

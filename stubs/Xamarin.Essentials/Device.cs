@@ -1,6 +1,7 @@
 // Stand-in for Xamarin.Essentials: what the device does for the app (browser, settings, vibration, haptic
 // feedback) is logged; its description, network connectivity (Internet over Ethernet until the device
-// (stubs/AndroidHost) switches it) and permissions (unknown until requested; a request grants).
+// (stubs/AndroidHost) switches it) and permissions (unknown until requested; the device's user grants or
+// refuses a request, as the device is told).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -118,11 +119,15 @@ namespace Xamarin.Essentials
         public static Task<PermissionStatus> CheckStatusAsync<T>()
             where T : BasePermission, new() => Task.FromResult(States.TryGetValue(typeof(T), out var state) ? state : PermissionStatus.Unknown);
 
+        // the user's answer to the requests that follow
+        internal static bool Grant { get; set; } = true;
+
         public static Task<PermissionStatus> RequestAsync<T>()
             where T : BasePermission, new()
         {
-            Log.Info(nameof(Permissions), $"{typeof(T).Name} granted");
-            return Task.FromResult(States[typeof(T)] = PermissionStatus.Granted);
+            var state = Grant ? PermissionStatus.Granted : PermissionStatus.Denied;
+            Log.Info(nameof(Permissions), $"{typeof(T).Name} {state.ToString().ToLowerInvariant()}");
+            return Task.FromResult(States[typeof(T)] = state);
         }
 
         public abstract class BasePermission

@@ -92,13 +92,10 @@ namespace Xamarin.Forms.Platform.Android
 
     public class ElementChangedEventArgs<TElement> : EventArgs
     {
-        public ElementChangedEventArgs(TElement oldElement, TElement newElement)
+        public ElementChangedEventArgs(TElement newElement)
         {
-            OldElement = oldElement;
             NewElement = newElement;
         }
-
-        public TElement OldElement { get; }
 
         public TElement NewElement { get; }
     }
@@ -118,9 +115,8 @@ namespace Xamarin.Forms.Platform.Android
 
         internal void SetElement(WebView element)
         {
-            var oldElement = Element;
             Element = element;
-            OnElementChanged(new ElementChangedEventArgs<WebView>(oldElement, element));
+            OnElementChanged(new ElementChangedEventArgs<WebView>(element));
         }
 
         protected virtual void OnElementChanged(ElementChangedEventArgs<WebView> e)

@@ -64,14 +64,12 @@ namespace Xamarin.Forms
 
 namespace Xamarin.Forms.Xaml
 {
+    // XwcPage.xaml.cs uses this namespace; XamlG's attribute is what it holds
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class XamlFilePathAttribute : Attribute
     {
         public XamlFilePathAttribute(string filePath)
         {
-            FilePath = filePath;
         }
-
-        public string FilePath { get; }
     }
 }

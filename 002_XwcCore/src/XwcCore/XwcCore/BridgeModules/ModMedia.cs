@@ -136,7 +136,7 @@ namespace RalvoTo.Xwc.Core.BridgeModules
             await using var writeStream = File.OpenWrite(destPath);
 
             await readStream.CopyToAsync(writeStream);
-            await writeStream.DisposeAsync(); // the copy is complete before the camera roll reads it
+            writeStream.Close();
             switch (saveType)
             {
                 case CameraRollSaveType.Photo:
