@@ -1,4 +1,8 @@
+using System;
+using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
 using Xunit;
+using XwcPlugin.Infrastructure;
 
 namespace Xwc.Tests
 {
@@ -32,5 +36,19 @@ namespace Xwc.Tests
             _app.Device.BridgeInvoke("undecodable", "Ping", "not base64!");
             Assert.Equal(new Reply(false, -5, null), _app.ReplyTo("undecodable", mark));
         }
+
+        [Fact]
+        public async Task Scripts_AreAnsweredWhenTheWebViewIsGone()
+        {
+            var bridge = BridgeOfAGoneRenderer();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+
+            var script = bridge.AppBridgeExecuteJs("AppBridge.msgToMobileInit()", false);
+            Assert.Same(script, await Task.WhenAny(script, Task.Delay(5000)));
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static JavaScriptBridge BridgeOfAGoneRenderer() => new JavaScriptBridge(new HybridWebViewRenderer(null));
     }
 }

@@ -6,7 +6,7 @@ using SixLabors.ImageSharp.Formats.Jpeg;
 
 namespace Android.Graphics
 {
-    public class Bitmap
+    public class Bitmap : Java.Lang.Object
     {
         private readonly Image _image;
 
@@ -19,6 +19,8 @@ namespace Android.Graphics
         {
             Jpeg
         }
+
+        protected override void Dispose(bool disposing) => _image.Dispose();
 
         public async Task<bool> CompressAsync(CompressFormat format, int quality, Stream stream)
         {

@@ -7,8 +7,13 @@ using System.Threading.Tasks;
 
 namespace Java.Lang
 {
-    public class Object
+    public class Object : IDisposable
     {
+        public void Dispose() => Dispose(true);
+
+        protected virtual void Dispose(bool disposing)
+        {
+        }
     }
 
     public sealed class String : Object

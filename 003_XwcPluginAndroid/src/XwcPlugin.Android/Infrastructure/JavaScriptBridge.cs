@@ -39,6 +39,10 @@ namespace XwcPlugin.Infrastructure
                     hybridRenderer.Control.EvaluateJavascript(callText, new JavascriptResult(promise));
                 });
             }
+            else
+            {
+                promise.SetResult(null); // no web view left to run the script
+            }
 
             return promise.Task;
         }

@@ -15,7 +15,7 @@ namespace XwcPlugin.Services
         public async Task<byte[]> ImageToJpgBytes(FileBase source, ImageOptions options)
         {
             var handler = new StreamImagesourceHandler();
-            var bitmap = await handler.LoadImageAsync(ImageSource.FromStream(() => source.OpenReadAsync().Result), Platform.CurrentActivity);
+            using var bitmap = await handler.LoadImageAsync(ImageSource.FromStream(() => source.OpenReadAsync().Result), Platform.CurrentActivity);
             await using var outputStream = new MemoryStream();
             await bitmap.CompressAsync(Bitmap.CompressFormat.Jpeg, (int)(options.Quality * 100), outputStream);
             return outputStream.ToArray();
