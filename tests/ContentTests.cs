@@ -72,6 +72,34 @@ namespace Xwc.Tests
         }
 
         [Fact]
+        public void UpdateZipContent_FromAMalformedUrlFailsAndCanBeStartedAgain()
+        {
+            var path = Path.Combine(_app.ServerFolder, "xwc-config.json");
+            void SetZipLocation(JToken location)
+            {
+                var config = JObject.Parse(File.ReadAllText(path));
+                config["zipContent"]!["location"] = location;
+                File.WriteAllText(path, config.ToString());
+                _app.PublishConfig(true);
+                _app.Call("ContentLatestInfo");
+            }
+
+            SetZipLocation(new JObject { ["isAbsolute"] = true, ["url"] = "http//localhost/app.zip" });
+            try
+            {
+                var mark = _app.Mark();
+                Assert.Equal(1, _app.Call("UpdateZipContent").Data.Value<int>("status"));
+                Assert.Equal(-2, _app.Event("ContentDownloadProgress", mark).Value<int>("status"));
+                _app.WaitFor("log: Window: flags: 0", mark);
+                Assert.Equal(1, _app.Call("UpdateZipContent").Data.Value<int>("status"));
+            }
+            finally
+            {
+                SetZipLocation(new JObject { ["isAbsolute"] = false, ["url"] = "app.zip" });
+            }
+        }
+
+        [Fact]
         public void DeleteZipContent_RemovesTheDownloadedZip()
         {
             _app.RestartWith(1);
@@ -90,13 +118,17 @@ namespace Xwc.Tests
             Assert.Equal(await _app.Http.GetStringAsync(_app.AppUrl + "/index.html"), await _app.Http.GetStringAsync(_app.AppUrl + "/prices/frames"));
 
             var body = new ByteArrayContent(Encoding.UTF8.GetBytes("{\"frame\":\"A4\"}"));
-            body.Headers.ContentType = new MediaTypeHeaderValue("application/json");
+            body.Headers.ContentType = MediaTypeHeaderValue.Parse("application/json; charset=utf-8");
             var post = new HttpRequestMessage(HttpMethod.Post, _app.AppUrl + "/orders") { Content = body, Headers = { { "x-order", "42" } } };
             var stored = JObject.Parse(await (await _app.Http.SendAsync(post)).Content.ReadAsStringAsync());
 
             Assert.Equal(14, stored["files"]![0]!.Value<int>("size"));
             Assert.Equal("42", stored["headers"]!.Value<string>("x-order"));
             Assert.Equal("{\"frame\":\"A4\"}", File.ReadAllText(Path.Combine(_app.ServerFolder, "uploads", "orders")));
+
+            var picture = new byte[] { 0xFF, 0xD8, 0x00, 0xFE };
+            await _app.Http.PostAsync(_app.AppUrl + "/pictures", new ByteArrayContent(picture) { Headers = { { "Content-Type", "image/jpeg" } } });
+            Assert.Equal(picture, File.ReadAllBytes(Path.Combine(_app.ServerFolder, "uploads", "pictures")));
         }
 
         [Fact]
@@ -117,6 +149,10 @@ namespace Xwc.Tests
             Assert.Equal("a remote file\n", await _app.Http.GetStringAsync(local));
 
             mark = _app.Mark();
+            _app.Call("FapGetRemoteFiles", $"{{\"files\":[\"{_app.ServerUrl}/files/note.txt?v=2\"],\"cacheBehaviour\":\"remoteOnly\"}}");
+            Assert.Equal("a remote file\n", await _app.Http.GetStringAsync(_app.Event("FapFileAvailable", mark).Value<string>("localFile")));
+
+            mark = _app.Mark();
             _app.Call("FapGetRemoteFiles", $"{{\"files\":[\"{_app.ServerUrl}/files/none.txt\"],\"cacheBehaviour\":\"remoteOnly\"}}");
             _app.Event("FapFileFailed", mark);
 
@@ -130,12 +166,13 @@ namespace Xwc.Tests
             File.WriteAllText(Path.Combine(_app.Storage, "cache", "order.txt"), "frame A4");
 
             var reply = _app.Call("FapPostLocalFile",
-                $"{{\"fileRef\":\"order.txt\",\"fileRefType\":0,\"uri\":\"{_app.ServerUrl}/uploads\",\"formData\":{{\"name\":\"order\",\"customer\":\"7\"}},\"headers\":{{\"x-order\":\"42\"}}}}");
+                $"{{\"fileRef\":\"order.txt\",\"fileRefType\":0,\"uri\":\"{_app.ServerUrl}/uploads\",\"formData\":{{\"name\":\"order\",\"customer\":\"7\"}},\"headers\":{{\"x-order\":\"42\",\"Authorization\":\"Bearer 7\"}}}}");
 
             var stored = JObject.Parse(reply.Data.Value<string>("body"));
             Assert.Equal(new JObject { ["name"] = "order", ["fileName"] = "order.txt", ["size"] = 8 }, stored["files"]![0]);
             Assert.Equal("7", stored["fields"]!.Value<string>("customer"));
             Assert.Equal("42", stored["headers"]!.Value<string>("x-order"));
+            Assert.Equal("Bearer 7", stored["headers"]!.Value<string>("Authorization"));
             Assert.Equal(new Reply(true, -8, null), _app.Call("FapPostLocalFile", $"{{\"fileRef\":\"none.txt\",\"uri\":\"{_app.ServerUrl}/uploads\"}}"));
         }
     }

@@ -78,6 +78,7 @@ namespace Xwc.Tests
             Assert.Equal(new Reply(true, -10, null), _app.Call("NsaSecureStoreLoad", "{}"));
             Assert.Equal(new Reply(true, 1, null), _app.Call("NsaSecureStoreSave", "{\"id\":\"plain\",\"raw\":\"secret\"}"));
             Assert.Equal("secret", _app.Call("NsaSecureStoreLoad", "{\"id\":\"plain\",\"useBiometrics\":false}").Data.Value<string>("raw"));
+            Assert.Equal("secret", _app.Call("NsaSecureStoreLoad", "{\"id\":\"plain\"}").Data.Value<string>("raw"));
 
             Assert.Equal(new Reply(true, 1, null), _app.Call("NsaSecureStoreDelete", "{\"id\":\"plain\"}"));
             Assert.Equal(new Reply(true, -8, null), _app.Call("NsaSecureStoreLoad", "{\"id\":\"plain\",\"useBiometrics\":false}"));
@@ -141,9 +142,12 @@ namespace Xwc.Tests
             using (var image = new Image<Rgba32>(8, 8))
                 image.SaveAsPng(picture);
 
+            File.WriteAllBytes(Path.Combine(Cache, "frame.jpg"), new byte[100000]); // an older, larger one
             _app.Device.Execute($"pick {picture}");
             Assert.Equal("frame.jpg", _app.Call("MediaPickPhoto").Data.Value<string>("fileRef"));
-            Assert.Equal(new byte[] { 0xFF, 0xD8 }, File.ReadAllBytes(Path.Combine(Cache, "frame.jpg")).Take(2));
+            var jpeg = File.ReadAllBytes(Path.Combine(Cache, "frame.jpg"));
+            Assert.Equal(new byte[] { 0xFF, 0xD8 }, jpeg.Take(2));
+            Assert.Equal(new byte[] { 0xFF, 0xD9 }, jpeg.TakeLast(2));
 
             _app.Device.Execute($"pick {picture}");
             _app.Call("MediaCapturePhoto", "{\"saveToCameraRoll\":true}");
@@ -158,6 +162,10 @@ namespace Xwc.Tests
             _app.Device.Execute($"pick {video}");
             _app.Call("MediaCaptureVideo", "{\"saveToCameraRoll\":true}");
             Assert.Equal("moving frames", File.ReadAllText(Path.Combine(_app.Storage, "sdcard", "Movies", "clip.mp4")));
+            File.WriteAllText(video, "frames");
+            _app.Device.Execute($"pick {video}");
+            _app.Call("MediaPickVideo");
+            Assert.Equal("frames", File.ReadAllText(Path.Combine(Cache, "clip.mp4")));
 
             Assert.Equal(new Reply(true, -14, null), _app.Call("MediaPickPhoto"));
         }

@@ -37,6 +37,8 @@ namespace Xwc.Tests
 
             Assert.Equal(new Reply(true, 1, null), _app.Call("ClientAuthLogout"));
             Assert.Equal(new Reply(true, -304, null), _app.Call("ClientAuthLoadSession", "{}"));
+            Assert.True(_app.Call("ClientAuthValidateLogin", $"{{\"sessionToken\":\"{AppFixture.SessionToken}\",\"store\":false}}").Value.Value<bool>());
+            Assert.Equal(new Reply(true, -304, null), _app.Call("ClientAuthLoadSession", "{}"));
             _app.Login();
             Assert.True(_app.Call("ClientAuthLoadSession", "{\"useBiometrics\":false}").Value.Value<bool>());
         }
@@ -78,6 +80,22 @@ namespace Xwc.Tests
             Assert.Equal(200, (int)options.StatusCode);
             Assert.EndsWith(",x-current-tenant", options.Headers.GetValues("Access-Control-Allow-Headers").Single());
             Assert.DoesNotContain(_app.Lines.Skip(mark), l => l.Contains("AndroidMessageHandler"));
+
+            // another site's page may not read the answers
+            var foreign = await _app.Http.SendAsync(new HttpRequestMessage(HttpMethod.Get, url) { Headers = { { "Origin", "http://example.com" } } });
+            Assert.Equal(_app.AppUrl, foreign.Headers.GetValues("Access-Control-Allow-Origin").Single());
+
+            Assert.Equal("true", await (await _app.Http.SendAsync(new HttpRequestMessage(HttpMethod.Patch, url))).Content.ReadAsStringAsync());
+
+            _app.Server.Dispose();
+            try
+            {
+                Assert.Equal(500, (int)(await _app.Http.GetAsync(url)).StatusCode);
+            }
+            finally
+            {
+                _app.StartServer(AppFixture.ClientSecret);
+            }
         }
 
         [Fact]
@@ -98,6 +116,15 @@ namespace Xwc.Tests
         {
             Assert.Equal(new Reply(true, -401, null), _app.Call("ContentPackUpdate", "{\"mediaId\":\"media1\",\"packId\":\"none\"}"));
             Assert.Equal(new Reply(true, -402, null), _app.Call("ContentPackUpdate", "{\"mediaId\":\"media1\",\"packId\":\"pack2\"}"));
+            _app.Server.Unavailable = true;
+            try
+            {
+                Assert.Equal(new Reply(true, -402, null), _app.Call("ContentPackUpdate", Pack1));
+            }
+            finally
+            {
+                _app.Server.Unavailable = false;
+            }
 
             _app.Call("ContentPackDelete", Pack1);
             _app.Server.ZipDelayMs = 5000;

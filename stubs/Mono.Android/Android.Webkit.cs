@@ -1,6 +1,7 @@
 // Stand-in for Mono.Android (Android.Webkit): a web view without a JS engine. LoadUrl fetches the page over
 // HTTP and then calls the client's OnPageFinished; EvaluateJavascript hands the script to the device
-// (stubs/AndroidHost) and answers null; the JS interfaces are kept for the device to call.
+// (stubs/AndroidHost) and answers null; the JS interfaces are kept for the device to call. As on Android, a
+// page is loaded on the main thread only.
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
@@ -70,6 +71,9 @@ namespace Android.Webkit
 
         public void LoadUrl(string url)
         {
+            if (Looper.MyLooper() != Looper.MainLooper)
+                throw new InvalidOperationException("A WebView method was called on a thread other than the main thread.");
+
             Task.Run(async () =>
             {
                 string result;

@@ -3,7 +3,8 @@
 // stores POSTed bodies and multipart uploads under uploads/ and answers what it stored, and answers the
 // Telmeno calls: core-api/v1/client-auth/test (403 without the client secret, else whether the bearer
 // token is the session token), core-api/v1/content-pack/{mediaId}/{packId} (the pack's info, computed from
-// packs/{mediaId}-{packId}.zip or that folder) and .../zip (the pack).
+// packs/{mediaId}-{packId}.zip or that folder) and .../zip (the pack). While it is unavailable, it answers
+// every request with 503 and a JSON message, as an API down for maintenance does.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -40,6 +41,9 @@ namespace TelmenoServer
         // a slow network: how long a zip takes to start
         public int ZipDelayMs { get; set; }
 
+        // down for maintenance
+        public bool Unavailable { get; set; }
+
         public event Action<string> RequestServed;
 
         public void Dispose() => _listener.Close();
@@ -69,7 +73,8 @@ namespace TelmenoServer
             try
             {
                 var path = Uri.UnescapeDataString(request.Url.AbsolutePath).Trim('/');
-                var (status, contentType, body) = request.HttpMethod == "POST" ? Store(request, path) : Answer(request, path);
+                var (status, contentType, body) = Unavailable ? (503, "application/json", "{\"message\":\"down for maintenance\"}"u8.ToArray())
+                    : request.HttpMethod == "POST" ? Store(request, path) : Answer(request, path);
                 if (path.EndsWith(".zip") || path.EndsWith("/zip"))
                     await Task.Delay(ZipDelayMs);
 

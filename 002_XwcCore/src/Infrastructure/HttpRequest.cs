@@ -142,7 +142,7 @@ namespace RalvoTo.Xwc.Core.Infrastructure
                 return true;
             }
 
-            if (((int)message.StatusCode >= 400) && ((int)message.StatusCode < 500))
+            if ((int)message.StatusCode >= 400)
             {
                 _onOtherError?.Invoke(message.StatusCode, message.Content, requestId);
                 return true;

@@ -73,7 +73,7 @@ namespace RalvoTo.Xwc.Core
             if (LatestBrowserState?.BridgeAva != true & shouldBeAvailable)
             {
                 Analytics.TrackEvent("bridge unavailable although it should be, reloading content");
-                XwcContext.WebServerIntegration.TryReloadPage();
+                Device.BeginInvokeOnMainThread(XwcContext.WebServerIntegration.TryReloadPage);
             }
             Logger.Info($"state check result: mode {LatestBrowserState?.Mode ?? -1}, available: {(LatestBrowserState?.BridgeAva ?? false)}",
                         LogSource);

@@ -70,7 +70,6 @@ namespace RalvoTo.Xwc.Core.BridgeModules
 				request.UsePinCode    = storageItem?.UsePinCode;
 			}
 
-			await SecureStorageExt.StoreSecureAsync("telmeno.session-token", request.SessionToken, request.UseBiometrics ?? false, request.UsePinCode);
 			TelmenoProxy.SessionToken = request.SessionToken;
 
 			await TelmenoProxy

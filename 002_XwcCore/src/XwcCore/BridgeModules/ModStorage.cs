@@ -40,7 +40,8 @@ namespace RalvoTo.Xwc.Core.BridgeModules
                        new SecureStorageItem { TextValue = rawItem };
 
             var hasSecureLock = document.UseBiometrics == true || !string.IsNullOrWhiteSpace(document.UsePinCode);
-            var providesLock = request.UseBiometrics != false || !string.IsNullOrWhiteSpace(request.UsePinCode);
+            // an unset biometrics flag asks for the item's own biometrics lock, if it has one
+            var providesLock = (request.UseBiometrics ?? document.UseBiometrics == true) || !string.IsNullOrWhiteSpace(request.UsePinCode);
             
             if (hasSecureLock != providesLock)
             {

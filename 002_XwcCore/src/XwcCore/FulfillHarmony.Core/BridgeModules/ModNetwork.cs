@@ -21,7 +21,7 @@ namespace RalvoTo.Xwc.Core.BridgeModules
         private static void FapGetRemoteFilesAsync(
             IEnumerable<GetFilesQueueItem> filesToFetch, string requestId)
         {
-            var client = new WebClient();
+            using var client = new WebClient();
             var evInvoker = XwcContext.BiHlp.GetEventInvoker<ModNetworkEvents>();
             foreach (var file in filesToFetch)
             {
@@ -67,7 +67,7 @@ namespace RalvoTo.Xwc.Core.BridgeModules
             var queue = new List<GetFilesQueueItem>();
             foreach (var requestFile in request.Files)
             {
-                var fileExtension = requestFile.Split('.').LastOrDefault()?.Trim('/') ?? "";
+                var fileExtension = Path.GetExtension(requestFile.Split('?', '#')[0]).TrimStart('.');
                 var fileSha1 = $"{Helpers.GetSha1(requestFile)}.{fileExtension}";
                 var localFilePath = Path.Combine(AppWebServer.DeviceFileCachePath, fileSha1);
 
@@ -136,7 +136,7 @@ namespace RalvoTo.Xwc.Core.BridgeModules
         {
             var requestGuid = Guid.NewGuid().ToString("N");
             var logToken = requestGuid.Substring(0, 5);
-            var client = new HttpClient();
+            using var client = new HttpClient();
             var content = new MultipartFormDataContent("upload-" + requestGuid + "---");
             try
             {
@@ -174,13 +174,15 @@ namespace RalvoTo.Xwc.Core.BridgeModules
                 {
                     foreach (var k in setup.Headers?.Keys)
                     {
-                        content.Headers.Add(k, setup.Headers[k]);
+                        if (!client.DefaultRequestHeaders.TryAddWithoutValidation(k, setup.Headers[k]))
+                            content.Headers.Add(k, setup.Headers[k]);
                     }
                 }
 
                 try
                 {
                     var resp = await client.PostAsync(setup.Uri, content);
+                    resp.EnsureSuccessStatusCode();
                     $"[{logToken}] did post media ref `{setup.FileRef}` to endpoint `{setup.Uri}`"
                         .Info(LogSource);
                     var responseBody = await resp.Content.ReadAsStringAsync();

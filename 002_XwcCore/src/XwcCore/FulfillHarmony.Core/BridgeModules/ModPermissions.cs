@@ -85,9 +85,9 @@ namespace RalvoTo.Xwc.Core.BridgeModules
                 }
                 catch (Exception e)
                 {
-                    if (e.InnerException is PermissionException)
+                    if (e is PermissionException)
                     {
-                        $"permission exception occurred: {e.InnerException.Message}".Error(LogSource);
+                        $"permission exception occurred: {e.Message}".Error(LogSource);
                         context.SendError(BridgeStatusCode.FeatureUnavailable);
                         return;
                     }

@@ -405,7 +405,7 @@ namespace RalvoTo.Xwc.Core.Infrastructure.Bridge
                     // ahh the void result ghosts...
                     case BridgeMethodType.Ack:
                     case BridgeMethodType.AckOnMain:
-                        JsExecCallback(ToAppBridgeAck(rqId, true, BridgeMethodType.Ack));
+                        JsExecCallback(ToAppBridgeAck(rqId, true, BridgeStatusCode.Ok));
                         return;
                 }
             }
@@ -476,11 +476,11 @@ namespace RalvoTo.Xwc.Core.Infrastructure.Bridge
 
         private void ProcessWrapTaskInvocation(Task task, InvocationContext context)
         {
-            void TmpTaskAction()
+            async Task TmpTaskAction()
             {
                 try
                 {
-                    task.Wait();
+                    await task;
                 }
                 catch (Exception ex)
                 {
@@ -491,7 +491,7 @@ namespace RalvoTo.Xwc.Core.Infrastructure.Bridge
             switch (context.BridgeMethod.Attribute.Type)
             {
                 case BridgeMethodType.AsyncMain:
-                    Device.BeginInvokeOnMainThread(TmpTaskAction);
+                    Device.BeginInvokeOnMainThread(() => _ = TmpTaskAction());
                     break;
                 case BridgeMethodType.AsyncTask:
                     Task.Run(TmpTaskAction);
@@ -507,8 +507,9 @@ namespace RalvoTo.Xwc.Core.Infrastructure.Bridge
                 await action();
                 return true;
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Logger.Warn($"failed executing script in the web view with error: {e.Message}", LogSource);
                 return false;
             }
             finally

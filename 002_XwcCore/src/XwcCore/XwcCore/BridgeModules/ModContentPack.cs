@@ -43,6 +43,7 @@ namespace RalvoTo.Xwc.Core.BridgeModules
 
         public IBridgeResponse ContentPackDebugStartEvents(InvocationContext context)
         {
+            _debugTimer?.Dispose();
             _debugTimer = new Timer(1000);
             _debugTimer.AutoReset = true;
             _debugTimer.Elapsed += (_, _) =>
@@ -126,7 +127,7 @@ namespace RalvoTo.Xwc.Core.BridgeModules
             File.Delete(path);
             pack.LoadedInfo = null;
             XwcContext.CloudConfigManager.PersistConfig();
-            context.SendOk(new ProgressInfo { Status = ProgressStatus.Started, TaskToken = context.RequestId });
+            context.SendOk(new ProgressInfo { Status = ProgressStatus.Finished, TaskToken = context.RequestId });
         }
     }
 }

@@ -122,7 +122,7 @@ namespace RalvoTo.Xwc.Core.BridgeModules
                 var imageBytes = await converter.ImageToJpgBytes(media, new ImageOptions());
                 var filename = media.FileName.ToLower().Replace(".png", ".jpg");
 
-                await using var fileStream = File.OpenWrite(Path.Combine(FileSystem.CacheDirectory, filename));
+                await using var fileStream = File.Create(Path.Combine(FileSystem.CacheDirectory, filename));
                 fileStream.Write(imageBytes);
                 fileStream.Close();
 
@@ -133,7 +133,7 @@ namespace RalvoTo.Xwc.Core.BridgeModules
 
             var destPath = Path.Combine(FileSystem.CacheDirectory, media.FileName);
             await using var readStream = await media.OpenReadAsync();
-            await using var writeStream = File.OpenWrite(destPath);
+            await using var writeStream = File.Create(destPath);
 
             await readStream.CopyToAsync(writeStream);
             writeStream.Close();

@@ -29,13 +29,13 @@ namespace RalvoTo.Xwc.Core.Infrastructure
 
         public static string GetMd5(this string s)
         {
-            MD5 md5 = MD5.Create();
+            using MD5 md5 = MD5.Create();
             return HexStringFromBytes(md5.ComputeHash(Encoding.UTF8.GetBytes(s)));
         }
 
         public static string GetSha1(this string s)
         {
-            var sha1 = SHA1.Create();
+            using var sha1 = SHA1.Create();
             var bytes = Encoding.UTF8.GetBytes(s);
             return HexStringFromBytes(sha1.ComputeHash(bytes));
         }

@@ -40,12 +40,13 @@ namespace RalvoTo.Xwc.Core.Infrastructure.Content
                 return false;
             }
 
-            var webClient = new WebClient();
+            using var webClient = new WebClient();
             try {
                 var downloadPath = Path.GetTempFileName();
                 Logger.Trace("trying to get cloud configuration from " + XwcContext.Settings.CloudConfigUrl, LogSource);
                 await webClient.DownloadFileTaskAsync(XwcContext.Settings.CloudConfigUrl, downloadPath);
                 var contents = await File.ReadAllTextAsync(downloadPath);
+                File.Delete(downloadPath);
                 var config = JsonConvert.DeserializeObject<XamCloudConfig>(contents);
                 if (config == null)
                     throw new Exception("failed deserializing cloud configuration file");

@@ -54,7 +54,7 @@ namespace RalvoTo.Xwc.Core.Infrastructure.Content
             if (packInfo == null)
                 DownloadApplicationZip(completed, failed);
             else
-                DownloadContentPack(completed, packInfo, baseAddress);
+                DownloadContentPack(completed, failed, packInfo, baseAddress);
         }
 
         private void DownloadApplicationZip(Action completed, Action failed)
@@ -73,7 +73,7 @@ namespace RalvoTo.Xwc.Core.Infrastructure.Content
             DownloadFile(completed, failed, downloadUrl, filePath);
         }
 
-        private void DownloadContentPack(Action completed, ContentPackage packInfo, string baseAddress)
+        private void DownloadContentPack(Action completed, Action failed, ContentPackage packInfo, string baseAddress)
         {
             var updateZipRoute = packInfo.LoadedInfo?.UpdateInfo?.ZipRoute;
             if (string.IsNullOrEmpty(updateZipRoute))
@@ -85,7 +85,7 @@ namespace RalvoTo.Xwc.Core.Infrastructure.Content
             var downloadUrl = baseAddress + updateZipRoute;
             var id = packInfo.MediaId + "-" + packInfo.PackId;
             var filePath = FileTypeExt.FilePath(FileType.XamContentPack, null, id);
-            DownloadFile(completed, null, downloadUrl, filePath);
+            DownloadFile(completed, failed, downloadUrl, filePath);
         }
 
         private void DownloadFile(Action completed, Action failed, string downloadUrl, string targetPath)
@@ -114,13 +114,12 @@ namespace RalvoTo.Xwc.Core.Infrastructure.Content
                     if (_lastProgressInfo != null && _lastProgressInfo.Value.AddSeconds(2) > DateTime.Now &&
                         e.ProgressPercentage != 100)
                         return;
+                    _lastProgressInfo = DateTime.Now;
                 }
                 finally
                 {
                     _notifyLock.Release();
                 }
-
-                _lastProgressInfo = DateTime.Now;
 
                 _onProgress.Invoke(new ProgressInfo
                 {
@@ -172,6 +171,8 @@ namespace RalvoTo.Xwc.Core.Infrastructure.Content
                     _onProgress.Invoke(new ProgressInfo
                         { Status = ProgressStatus.Finished, TaskToken = _invocationContext.RequestId });
                 }
+
+                _webClient.Dispose();
             };
 
             try
@@ -185,6 +186,8 @@ namespace RalvoTo.Xwc.Core.Infrastructure.Content
                 _onProgress.Invoke(new ProgressInfo
                     { Status = ProgressStatus.Failed, TaskToken = Token });
                 Logger.Error("failed downloading file with error: " + e.Message, LogSource);
+                failed?.Invoke();
+                DependencyService.Get<ISleepModeHandler>().SetSleepModeEnabled(true);
             }
         }
     }

@@ -32,7 +32,6 @@ namespace RalvoTo.Xwc.Core.Infrastructure.WebHost
             public HttpGZipContent(Stream deflatedStream)
             {
                 _zipStream = new GZipStream(deflatedStream, CompressionMode.Decompress);
-                Headers.ContentLength = _zipStream.BaseStream.Length;
             }
 
             protected override void Dispose(bool disposing)
@@ -46,8 +45,8 @@ namespace RalvoTo.Xwc.Core.Infrastructure.WebHost
 
             protected override bool TryComputeLength(out long length)
             {
-                length = _zipStream.BaseStream.Length;
-                return true;
+                length = 0; // the decompressed length is not known before it is read
+                return false;
             }
         }
         
@@ -87,7 +86,7 @@ namespace RalvoTo.Xwc.Core.Infrastructure.WebHost
         {
             try
             {
-                HttpResponseMessage response = await ContentHostModifiedResponse(context, await GetRemoteResponse(context));
+                using HttpResponseMessage response = await ContentHostModifiedResponse(context, await GetRemoteResponse(context));
 
                 CopyResponseHeaders(context, response);
                 context.Response.StatusCode = (int) response.StatusCode;
@@ -104,6 +103,7 @@ namespace RalvoTo.Xwc.Core.Infrastructure.WebHost
             catch (Exception e)
             {
                 Logger.Error($"failed processing proxy request for `{context.Request.Url}` on proxy `{_baseUrl}` with error: {e.Message}", LogSource);
+                throw;
             }
         }
 
@@ -119,6 +119,7 @@ namespace RalvoTo.Xwc.Core.Infrastructure.WebHost
                 // index.html and let the frontend app handle the forwarding
                 if (_contentHost?.Type == ContentHostType.Angular && context.Request.HttpVerb == HttpVerbs.Get)
                 {
+                    response.Dispose();
                     return await GetRemoteResponse(context, $"{_baseUrl}/index.html");
                 }
             }
@@ -135,9 +136,9 @@ namespace RalvoTo.Xwc.Core.Infrastructure.WebHost
             }
 
             var bytes = await context.GetRequestBodyAsByteArrayAsync();
-            var body = Encoding.UTF8.GetString(bytes);
-            request.Content = new StringContent(body, context.Request.ContentEncoding,
-                context.Request.Headers.Get("Content-Type"));
+            request.Content = new ByteArrayContent(bytes);
+            request.Content.Headers.ContentType = MediaTypeHeaderValue.Parse(
+                context.Request.Headers.Get("Content-Type") ?? "text/plain; charset=utf-8");
         }
 
         private void CopyRequestHeaders(IHttpContext context, HttpRequestMessage request)
@@ -224,6 +225,9 @@ namespace RalvoTo.Xwc.Core.Infrastructure.WebHost
                     break;
                 case HttpVerbs.Delete:
                     requestMessage.Method = HttpMethod.Delete;
+                    break;
+                case HttpVerbs.Patch:
+                    requestMessage.Method = HttpMethod.Patch;
                     break;
                 default: throw HttpException.InternalServerError($"verb {method} not implemented yet");
             }

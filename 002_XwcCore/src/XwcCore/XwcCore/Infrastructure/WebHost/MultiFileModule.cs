@@ -34,6 +34,7 @@ namespace RalvoTo.Xwc.Core.Infrastructure.WebHost
             ContentPackHelper.ContentPackUpdating += (_, s) =>
             {
                 _factoryLock.WaitOne();
+                _readLock.WaitOne();
                 try
                 {
                     _fileModules.Values.ForEach(fm =>
@@ -44,6 +45,7 @@ namespace RalvoTo.Xwc.Core.Infrastructure.WebHost
                 }
                 finally
                 {
+                    _readLock.Release();
                     _factoryLock.Release();
                 }
             };
@@ -61,6 +63,7 @@ namespace RalvoTo.Xwc.Core.Infrastructure.WebHost
             {
                 // Dispose any existing file module (the old zip file)
                 packInfo.Module.Dispose();
+                packInfo.Module = null;
             }
             var zipPath = FileType.XamContentPack.FilePath(null, packInfo.Pack.MediaId + "-" +  packInfo.Pack.PackId);
 
@@ -84,19 +87,27 @@ namespace RalvoTo.Xwc.Core.Infrastructure.WebHost
 
         public Stream GetFileStream(string mediaId, string packId, string url, IMimeTypeProvider mimeTypeProvider)
         {
-            if (!_fileModules.TryGetValue(mediaId + "-" + packId, out var info))
+            _factoryLock.WaitOne();
+            try
             {
+                if (!_fileModules.TryGetValue(mediaId + "-" + packId, out var info) || info.ZipFileProvider == null)
+                {
+                    return null;
+                }
+
+                var map = info.ZipFileProvider.MapUrlPath("/" + mediaId + "/" + packId + "/" + url, mimeTypeProvider);
+
+                if (map != null)
+                {
+                    return info.ZipFileProvider.OpenFile(map.Path);
+                }
+
                 return null;
             }
-
-            var map = info.ZipFileProvider.MapUrlPath("/" + mediaId + "/" + packId + "/" + url, mimeTypeProvider);
-
-            if (map != null)
+            finally
             {
-                return info.ZipFileProvider.OpenFile(map.Path);
+                _factoryLock.Release();
             }
-
-            return null;
         }
 
         public async Task Process(IHttpContext context)

@@ -44,7 +44,9 @@ namespace RalvoTo.Xwc.Core.Infrastructure
 
                         while (_tasks.Count > 0)
                         {
+                            _dataLock.WaitOne();
                             var t = _tasks.Dequeue();
+                            _dataLock.Release();
                             try
                             {
                                 await t.Invoke();

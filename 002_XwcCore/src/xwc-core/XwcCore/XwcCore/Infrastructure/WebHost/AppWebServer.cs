@@ -248,9 +248,9 @@ namespace RalvoTo.Xwc.Core.Infrastructure.WebHost
                     var ac = XwcContext.LocalConfig.RpContentActive;
                     Logger.Info($"serving cloud content from: {ac}", LogSource);
                     ActiveConfiguration = XwcContext.LocalConfig.RpContentActive;
-                    _reverseProxy = new LocalReverseProxy(XwcContext.LocalConfig.RpContentActive);
+                    var reverseProxy = _reverseProxy = new LocalReverseProxy(XwcContext.LocalConfig.RpContentActive);
                     InternalWebServer
-                        .WithAction("/", HttpVerbs.Any, context => _reverseProxy.Process(context));
+                        .WithAction("/", HttpVerbs.Any, context => reverseProxy.Process(context));
                     break;
                 case ServedContentType.LocalZip:
                     ActiveConfiguration = XwcContext.LocalConfig.ZipContentActive;

@@ -15,10 +15,10 @@ namespace RalvoTo.Xwc.Core.Infrastructure.WebHost
             context.Response.Headers.Remove("Access-Control-Allow-Methods");
             context.Response.Headers.Remove("Access-Control-Allow-Credentials");
 
-            // obey cors for webserver
+            // obey cors for webserver: only the app's own pages may read the answers
             context.Response.Headers.Set(
                 "Access-Control-Allow-Origin",
-                context.Request.Headers.Get("Origin"));
+                $"http://localhost:{XwcContext.Port}");
 
             context.Response.Headers.Set(
                 "Access-Control-Allow-Headers",
