@@ -158,8 +158,8 @@ namespace Xwc.Tests
             return load;
         }
 
-        // publishes a newer cloud config (with a newer zip if asked) and returns its version
-        public int PublishConfig(bool newZip = false)
+        // publishes a newer cloud config (with a newer zip, at another location, if asked) and returns its version
+        public int PublishConfig(bool newZip = false, JToken zipLocation = null)
         {
             var path = Path.Combine(ServerFolder, "xwc-config.json");
             var config = JObject.Parse(File.ReadAllText(path));
@@ -167,6 +167,8 @@ namespace Xwc.Tests
             config["version"] = version;
             if (newZip)
                 config["zipContent"]!["version"] = version;
+            if (zipLocation != null)
+                config["zipContent"]!["location"] = zipLocation;
             File.WriteAllText(path, config.ToString());
             return version;
         }

@@ -74,17 +74,8 @@ namespace Xwc.Tests
         [Fact]
         public void UpdateZipContent_FromAMalformedUrlFailsAndCanBeStartedAgain()
         {
-            var path = Path.Combine(_app.ServerFolder, "xwc-config.json");
-            void SetZipLocation(JToken location)
-            {
-                var config = JObject.Parse(File.ReadAllText(path));
-                config["zipContent"]!["location"] = location;
-                File.WriteAllText(path, config.ToString());
-                _app.PublishConfig(true);
-                _app.Call("ContentLatestInfo");
-            }
-
-            SetZipLocation(new JObject { ["isAbsolute"] = true, ["url"] = "http//localhost/app.zip" });
+            _app.PublishConfig(true, new JObject { ["isAbsolute"] = true, ["url"] = "http//localhost/app.zip" });
+            _app.Call("ContentLatestInfo");
             try
             {
                 var mark = _app.Mark();
@@ -95,7 +86,8 @@ namespace Xwc.Tests
             }
             finally
             {
-                SetZipLocation(new JObject { ["isAbsolute"] = false, ["url"] = "app.zip" });
+                _app.PublishConfig(true, new JObject { ["isAbsolute"] = false, ["url"] = "app.zip" });
+                _app.Call("ContentLatestInfo");
             }
         }
 
