@@ -25,7 +25,7 @@ namespace Xwc.Tests
 
             Assert.True(firstLoad.Success);
             Assert.Contains($"js: if (window.AppBridge) window.AppBridge.msgToMobileInit('android:binding', {firstLoad.Groups[1].Value})", _app.StartLines);
-            Assert.Equal(KnownEnvironment.Development, XwcContext.Environmet);
+            Assert.Equal(KnownEnvironment.Development, XwcContext.Environment);
         }
 
         // the state check too: the HUD shows while starting and the page reloads when the bridge is not back

@@ -51,7 +51,7 @@ namespace RalvoTo.Xwc.Core
         protected override void OnSleep()
         {
             StaticLog.Trace();
-            XwcContext.BiHlp?.SendLifecycleEvent("AppStateWillPause");
+            XwcContext.BridgeInvocationHelper?.SendLifecycleEvent("AppStateWillPause");
             XwcContext.WebServerIntegration.Stop();
             XwcContext.State.UpdateState(KnownState.Paused);
         }
@@ -82,7 +82,7 @@ namespace RalvoTo.Xwc.Core
                 }
                 else if (!string.IsNullOrWhiteSpace(XwcContext.Settings.StaticBrowserUrl))
                 {
-                    Xamarin.Essentials.MainThread.BeginInvokeOnMainThread(() => XwcContext.Hww.Load(XwcContext.Settings.StaticBrowserUrl));
+                    Xamarin.Essentials.MainThread.BeginInvokeOnMainThread(() => XwcContext.HybridWebView.Load(XwcContext.Settings.StaticBrowserUrl));
                 }
                 else
                 {

@@ -25,15 +25,15 @@ namespace RalvoTo.Xwc.Core
 
         public static string EnvironmentText { get; set; }
 
-        public static KnownEnvironment Environmet { get; set; }
+        public static KnownEnvironment Environment { get; set; }
 
         internal static AppContentManager AppContentManager { get; } = new AppContentManager();
         internal static WebServerIntegration WebServerIntegration { get; } = new WebServerIntegration();
 
 
-        public static BridgeInvocationHelper BiHlp => WcPage.HybridWebView.BridgeInvocationHelper;
+        public static BridgeInvocationHelper BridgeInvocationHelper => WcPage.HybridWebView.BridgeInvocationHelper;
 
-        public static HybridWebView Hww => WcPage.HybridWebView;
+        public static HybridWebView HybridWebView => WcPage.HybridWebView;
 
         public static int Port => AppWebServer.Port;
 

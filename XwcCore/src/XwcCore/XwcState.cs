@@ -65,7 +65,7 @@ namespace RalvoTo.Xwc.Core
             if (IntegrationState == KnownState.BridgeActive)
                 return;
 
-            var result = await XwcContext.Hww.JsExecCallback(
+            var result = await XwcContext.HybridWebView.JsExecCallback(
                 "(function () { return  { mode: window.AppBridge?.mMode, port: window.AppBridge?.port, bridgeAva: window.AppBridge !== undefined } })();",
                 false);
 

@@ -11,7 +11,7 @@ namespace RalvoTo.Xwc.Core.BridgeModules
 			if (!XwcContext.Settings.DebugToJsConsole)
 				return;
 
-			XwcContext.BiHlp?.SendLogEvent(EventNameConsoleLogRequest, text?.Replace("'", "\\'") ?? "");
+			XwcContext.BridgeInvocationHelper?.SendLogEvent(EventNameConsoleLogRequest, text?.Replace("'", "\\'") ?? "");
 		}
 	}
 }

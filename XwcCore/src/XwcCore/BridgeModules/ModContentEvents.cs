@@ -11,12 +11,12 @@ namespace RalvoTo.Xwc.Core.BridgeModules
 
 		public void ContentDownloadProgress(ProgressInfo info)
 		{
-			XwcContext.BiHlp?.SendEvent(EventNameContentDownloadProgress, null, new BridgeDataResponse<ProgressInfo>(info), true, true);
+			XwcContext.BridgeInvocationHelper?.SendEvent(EventNameContentDownloadProgress, null, new BridgeDataResponse<ProgressInfo>(info), true, true);
 		}
 
 		public void ContentUpdateAvailable(ContentInfo info)
 		{
-			XwcContext.BiHlp?.SendEvent(EventNameContentUpdateAvailable, null, new BridgeDataResponse<ContentInfo>(info), true, true);
+			XwcContext.BridgeInvocationHelper?.SendEvent(EventNameContentUpdateAvailable, null, new BridgeDataResponse<ContentInfo>(info), true, true);
 		}
 	}
 }

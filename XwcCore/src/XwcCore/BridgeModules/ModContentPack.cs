@@ -20,7 +20,7 @@ namespace RalvoTo.Xwc.Core.BridgeModules
 
         public void ContentPackDownloadProgress(ProgressInfo info)
         {
-            XwcContext.BiHlp?.SendEvent(EventNameContentPackDownloadProgress, null,
+            XwcContext.BridgeInvocationHelper?.SendEvent(EventNameContentPackDownloadProgress, null,
                 new BridgeDataResponse<ProgressInfo>(info));
         }
     }
@@ -50,7 +50,7 @@ namespace RalvoTo.Xwc.Core.BridgeModules
             {
                 _debugProgress += 0.1;
                 if (_debugProgress >= 1) _debugProgress = 0;
-                var ev = XwcContext.BiHlp.GetEventInvoker<ModContentPackEvents>();
+                var ev = XwcContext.BridgeInvocationHelper.GetEventInvoker<ModContentPackEvents>();
                 ev.ContentPackDownloadProgress(new ProgressInfo
                 {
                     FileIdx = 0,

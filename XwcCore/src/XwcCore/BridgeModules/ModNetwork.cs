@@ -22,7 +22,7 @@ namespace RalvoTo.Xwc.Core.BridgeModules
             IEnumerable<GetFilesQueueItem> filesToFetch, string requestId)
         {
             using var client = new WebClient();
-            var evInvoker = XwcContext.BiHlp.GetEventInvoker<ModNetworkEvents>();
+            var evInvoker = XwcContext.BridgeInvocationHelper.GetEventInvoker<ModNetworkEvents>();
             foreach (var file in filesToFetch)
             {
                 try
@@ -63,7 +63,7 @@ namespace RalvoTo.Xwc.Core.BridgeModules
                 return BridgeVoidResponse.Ack();
             }
 
-            var evInvoker = XwcContext.BiHlp.GetEventInvoker<ModNetworkEvents>();
+            var evInvoker = XwcContext.BridgeInvocationHelper.GetEventInvoker<ModNetworkEvents>();
             var queue = new List<GetFilesQueueItem>();
             foreach (var requestFile in request.Files)
             {
@@ -252,28 +252,28 @@ namespace RalvoTo.Xwc.Core.BridgeModules
         public static void ConnectivityOnConnectivityChanged(object sender,
             ConnectivityChangedEventArgs e)
         {
-            XwcContext.BiHlp?.SendEvent(EventNameNetworkStateChanged, null,
+            XwcContext.BridgeInvocationHelper?.SendEvent(EventNameNetworkStateChanged, null,
                 ModNetwork.StaticPkGetInternetConnection());
         }
 
         public void FileAvailable(FileAvailableEv info, string requestId)
         {
-            XwcContext.BiHlp.SendEvent(ModNetworkEvents.EventNameFapFileAvailable,
+            XwcContext.BridgeInvocationHelper.SendEvent(ModNetworkEvents.EventNameFapFileAvailable,
                 requestId,
                 BridgeRawResponse.Custom(info, BridgeStatusCode.Event));
         }
 
         public void FileFailed(FileAvailableEv info, string requestId)
         {
-            XwcContext.BiHlp.SendEvent(ModNetworkEvents.EventNameFapFileFailed, requestId,
+            XwcContext.BridgeInvocationHelper.SendEvent(ModNetworkEvents.EventNameFapFileFailed, requestId,
                 BridgeRawResponse.Custom(info, BridgeStatusCode.FapFileRequestFailed));
         }
 
         public void FileQueueCompleted(string requestId)
         {
-            XwcContext.BiHlp.SendEventChainCompleted(ModNetworkEvents.EventNameFapFileAvailable,
+            XwcContext.BridgeInvocationHelper.SendEventChainCompleted(ModNetworkEvents.EventNameFapFileAvailable,
                 requestId);
-            XwcContext.BiHlp.SendEventChainCompleted(ModNetworkEvents.EventNameFapFileFailed,
+            XwcContext.BridgeInvocationHelper.SendEventChainCompleted(ModNetworkEvents.EventNameFapFileFailed,
                 requestId);
         }
     }

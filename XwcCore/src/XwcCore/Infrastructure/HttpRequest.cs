@@ -155,12 +155,11 @@ namespace RalvoTo.Xwc.Core.Infrastructure
         {
             try
             {
-                var tr = await resultFetcher();
-                if (HandleResultError(tr, requestId))
+                var response = await resultFetcher();
+                if (HandleResultError(response, requestId))
                     return default;
 
-                var responseString = await tr.Content.ReadAsStringAsync();
-                return responseString;
+                return await response.Content.ReadAsStringAsync();
             }
             catch (Exception e)
             {

@@ -11,12 +11,12 @@ namespace RalvoTo.Xwc.Core.Infrastructure
 
         private readonly Queue<Func<Task>> _tasks = new Queue<Func<Task>>();
         private readonly Semaphore _waitLock = new Semaphore(0, 1);
-        private Thread _ownTask;
+        private Thread _ownThread;
         private bool _queueActive;
 
         public ThreadQueue()
         {
-            StartThreat();
+            StartThread();
         }
 
         public void Enqueue(Func<Task> t)
@@ -33,9 +33,9 @@ namespace RalvoTo.Xwc.Core.Infrastructure
             _dataLock.Release();
         }
 
-        public void StartThreat()
+        public void StartThread()
         {
-            _ownTask = new Thread(
+            _ownThread = new Thread(
                 async () =>
                 {
                     while (true)
@@ -64,7 +64,7 @@ namespace RalvoTo.Xwc.Core.Infrastructure
                     }
                 });
 
-            _ownTask.Start();
+            _ownThread.Start();
         }
     }
 }

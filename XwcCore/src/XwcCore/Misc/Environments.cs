@@ -38,7 +38,7 @@ namespace RalvoTo.Xwc.Core.Misc
                 }
             }
 
-            XwcContext.Environmet = environment;
+            XwcContext.Environment = environment;
             if ((environment == KnownEnvironment.Unknown) && throwForUnknown)
                 throw new Exception("unknown or missing environment");
             if ((environment == KnownEnvironment.Custom) && !acceptCustom)

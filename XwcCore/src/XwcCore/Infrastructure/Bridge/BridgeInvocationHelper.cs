@@ -116,7 +116,7 @@ namespace RalvoTo.Xwc.Core.Infrastructure.Bridge
             return _moduleInstances.FirstOrDefault(h => h is TModule) as TModule;
         }
 
-        public void ObWebServerStarted()
+        public void OnWebServerStarted()
         {
             try
             {
@@ -308,9 +308,9 @@ namespace RalvoTo.Xwc.Core.Infrastructure.Bridge
             _queue.Enqueue(async () =>
             {
                 if (requireWebServer)
-                    await UsingWebServer(async () => await XwcContext.Hww.JsExecCallback(jsToExecute, log));
+                    await UsingWebServer(async () => await XwcContext.HybridWebView.JsExecCallback(jsToExecute, log));
                 else
-                    await XwcContext.Hww.JsExecCallback(jsToExecute, log);
+                    await XwcContext.HybridWebView.JsExecCallback(jsToExecute, log);
             });
         }
 

@@ -174,7 +174,7 @@ namespace RalvoTo.Xwc.Core.Infrastructure.Content
                 return;
             }
 
-            var eventHandler = XwcContext.BiHlp.GetEventInvoker<ModContentEvents>();
+            var eventHandler = XwcContext.BridgeInvocationHelper.GetEventInvoker<ModContentEvents>();
 
             _contentFetcher = new ContentFetcherTask(context, progressInfo =>
             {

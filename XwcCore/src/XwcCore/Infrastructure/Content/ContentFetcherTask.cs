@@ -22,7 +22,7 @@ namespace RalvoTo.Xwc.Core.Infrastructure.Content
         private readonly InvocationContext _invocationContext;
         private readonly Action<ProgressInfo> _onProgress;
         private readonly Semaphore _notifyLock = new Semaphore(1, 1);
-        private DateTime? _lastProgressInfo = null;
+        private DateTime? _lastProgressTime = null;
         private WebClient _webClient;
 
         public ContentFetcherTask(InvocationContext invocationContext, Action<ProgressInfo> onProgress)
@@ -111,10 +111,10 @@ namespace RalvoTo.Xwc.Core.Infrastructure.Content
                 _notifyLock.WaitOne();
                 try
                 {
-                    if (_lastProgressInfo != null && _lastProgressInfo.Value.AddSeconds(2) > DateTime.Now &&
+                    if (_lastProgressTime != null && _lastProgressTime.Value.AddSeconds(2) > DateTime.Now &&
                         e.ProgressPercentage != 100)
                         return;
-                    _lastProgressInfo = DateTime.Now;
+                    _lastProgressTime = DateTime.Now;
                 }
                 finally
                 {

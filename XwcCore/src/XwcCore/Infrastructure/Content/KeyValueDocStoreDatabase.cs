@@ -17,9 +17,9 @@ namespace RalvoTo.Xwc.Core.Infrastructure.Content
 			_database.CreateTableAsync<KeyValueDocStore> ().Wait ();
 		}
 
-		public Task<int> DeleteValueAsync(KeyValueDocStore note)
+		public Task<int> DeleteValueAsync(KeyValueDocStore item)
 		{
-			return _database.DeleteAsync (note);
+			return _database.DeleteAsync (item);
 		}
 
 		public Task<List<KeyValueDocStore>> FindAsync(string uniqueName)
@@ -37,12 +37,12 @@ namespace RalvoTo.Xwc.Core.Infrastructure.Content
 			return _database.Table<KeyValueDocStore> ().ToListAsync ();
 		}
 
-		public Task<int> SaveValueAsync (KeyValueDocStore note)
+		public Task<int> SaveValueAsync (KeyValueDocStore item)
 		{
-			if (note.Id != 0) {
-				return _database.UpdateAsync (note);
+			if (item.Id != 0) {
+				return _database.UpdateAsync (item);
 			} else {
-				return _database.InsertAsync (note);
+				return _database.InsertAsync (item);
 			}
 		}
 	}

@@ -84,7 +84,7 @@ namespace RalvoTo.Xwc.Core.Infrastructure.Telmeno
 
 		public void UpdatePack(ContentPackage packInfo, InvocationContext invocationContext)
 		{
-			var eventHandler = XwcContext.BiHlp.GetEventInvoker<ModContentPackEvents>();
+			var eventHandler = XwcContext.BridgeInvocationHelper.GetEventInvoker<ModContentPackEvents>();
 
 
 			_contentFetcher = new ContentFetcherTask(invocationContext, progressInfo =>

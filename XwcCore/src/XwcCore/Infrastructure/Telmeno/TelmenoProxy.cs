@@ -43,8 +43,8 @@ namespace RalvoTo.Xwc.Core.Infrastructure.Telmeno
 
 		protected async Task TelmenoGet<T>(string path, InvocationContext invocationContext, Action<T> onResult)
 		{
-			var requestTag = RegisterContext(invocationContext, out var requestId);
-			var result = await requestTag
+			var http = RegisterContext(invocationContext, out var requestId);
+			var result = await http
 					.SetBearerToken(SessionToken)
 					.HttpGet<T>(BaseAddress + Prefix + path, requestId)
 				;

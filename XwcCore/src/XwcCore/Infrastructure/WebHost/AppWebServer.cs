@@ -317,19 +317,19 @@ namespace RalvoTo.Xwc.Core.Infrastructure.WebHost
                 Logger.Info($"web server is listing on previous port and in same mode ({ContentType})", LogSource);
 
                 // Notify JS side that app is back
-                XwcContext.BiHlp?.SendLifecycleEvent("AppStateDidResume");
-                XwcContext.BiHlp?.ObWebServerStarted();
+                XwcContext.BridgeInvocationHelper?.SendLifecycleEvent("AppStateDidResume");
+                XwcContext.BridgeInvocationHelper?.OnWebServerStarted();
 
                 BridgeModules.ModNetworkEvents.ConnectivityOnConnectivityChanged(null, null);
             }
             else if (e.NewState == WebServerState.Listening)
             {
                 Logger.Info($"web server is listening on new port or in new mode ({ContentType})", LogSource);
-                OnListingOnPort?.Invoke(this, XwcContext.Port);
-                XwcContext.BiHlp?.ObWebServerStarted();
+                OnListeningOnPort?.Invoke(this, XwcContext.Port);
+                XwcContext.BridgeInvocationHelper?.OnWebServerStarted();
             }
         }
 
-        public event EventHandler<int> OnListingOnPort;
+        public event EventHandler<int> OnListeningOnPort;
     }
 }

@@ -32,14 +32,14 @@ namespace RalvoTo.Xwc.Core.Infrastructure.WebHost
             WebServer = new AppWebServer();
 
 
-            WebServer.OnListingOnPort += WebServerOnListingOnPort;
+            WebServer.OnListeningOnPort += WebServerOnListeningOnPort;
 
             WebServer.StartWebServer(type);
         }
 
         public void Stop()
         {
-            XwcContext.BiHlp.OnWebServerStopped();
+            XwcContext.BridgeInvocationHelper.OnWebServerStopped();
             WebServer?.Stop();
         }
 
@@ -51,17 +51,17 @@ namespace RalvoTo.Xwc.Core.Infrastructure.WebHost
         private void ConfigureWebViewAndLoad(int port)
         {
             
-            XwcContext.Hww.SetBouncesEnabled(false);
-            XwcContext.Hww.SetHorizontalScrollBarEnabled(false);
+            XwcContext.HybridWebView.SetBouncesEnabled(false);
+            XwcContext.HybridWebView.SetHorizontalScrollBarEnabled(false);
 
             if (WebServer.ActiveConfiguration?.Type == ContentHostType.Angular)
             {
-                XwcContext.Hww.Load(
+                XwcContext.HybridWebView.Load(
                     $"http://localhost:{port}/{WebServer.ActiveConfiguration.Route}?__xwcTicks={DateTime.UtcNow.Ticks}");
             }
             else
             {
-                XwcContext.Hww.Load($"http://localhost:{port}/index.html?__xwcTicks={DateTime.UtcNow.Ticks}");
+                XwcContext.HybridWebView.Load($"http://localhost:{port}/index.html?__xwcTicks={DateTime.UtcNow.Ticks}");
             }
 
             XwcContext.State.UpdateState(KnownState.ContentActive);
@@ -69,7 +69,7 @@ namespace RalvoTo.Xwc.Core.Infrastructure.WebHost
             Logger.Trace("web frontend load request sent", LogSource);
         }
 
-        private void WebServerOnListingOnPort(object sender, int port)
+        private void WebServerOnListeningOnPort(object sender, int port)
         {
             Logger.Info($"web server ready, listening on port {port}", LogSource);
             try

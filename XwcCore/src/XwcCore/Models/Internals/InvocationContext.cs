@@ -19,19 +19,19 @@ namespace RalvoTo.Xwc.Core.Models.Internals
 
         public void SendAppError<TCode>(TCode code, string error = null) where TCode : struct, Enum
         {
-            XwcContext.BiHlp.SendContextResponse(BridgeVoidResponse.FromAppError(Convert.ToInt32(code), error), this);
+            XwcContext.BridgeInvocationHelper.SendContextResponse(BridgeVoidResponse.FromAppError(Convert.ToInt32(code), error), this);
         }
 
         public void SendError(BridgeStatusCode code, string message = null)
         {
-            XwcContext.BiHlp.SendContextResponse(message != null
+            XwcContext.BridgeInvocationHelper.SendContextResponse(message != null
                                                      ? BridgeDataResponse<string>.FromCode(code, message)
                                                      : code, this);
         }
 
         public void SendOk<T>(T data)
         {
-            XwcContext.BiHlp.SendContextResponse(new BridgeDataResponse<T>(data), this);
+            XwcContext.BridgeInvocationHelper.SendContextResponse(new BridgeDataResponse<T>(data), this);
         }
     }
 
@@ -39,11 +39,11 @@ namespace RalvoTo.Xwc.Core.Models.Internals
     {
         public PrimitiveWrapper(object data)
         {
-            __primitive = data;
+            Primitive = data;
 
         }
 
         [JsonProperty("__primitive")]
-        public object __primitive { get; }
+        public object Primitive { get; }
     }
 }
