@@ -51,7 +51,7 @@ namespace RalvoTo.Xwc.Core
         protected override void OnSleep()
         {
             StaticLog.Trace();
-            XwcContext.BridgeInvocationHelper?.SendLifecycleEvent("AppStateWillPause");
+            XwcContext.BridgeInvocationHelper?.SendLifecycleEvent(HostBasics.EventNameAppWillPause);
             XwcContext.WebServerIntegration.Stop();
             XwcContext.State.UpdateState(KnownState.Paused);
         }

@@ -39,7 +39,7 @@ namespace RalvoTo.Xwc.Core.BridgeModules
 		[BridgeMethod(BridgeMethodType.AsyncTask)]
 		public async Task ClientAuthLoadSession(BiometricsRq request, InvocationContext context)
 		{
-			var storageItem = await ModStorage.LoadSecureStoreItem("telmeno.session-token", request, BridgeStatusCode.NoSessionStored, context);
+			var storageItem = await ModStorage.LoadSecureStoreItem(TelmenoEnvironment.SessionTokenStoreId, request, BridgeStatusCode.NoSessionStored, context);
 
 			if (storageItem != null)
 			{
@@ -50,7 +50,7 @@ namespace RalvoTo.Xwc.Core.BridgeModules
 
 		public IBridgeResponse ClientAuthLogout()
 		{
-			Xamarin.Essentials.SecureStorage.Remove("telmeno.session-token");
+			Xamarin.Essentials.SecureStorage.Remove(TelmenoEnvironment.SessionTokenStoreId);
 			TelmenoProxy.SessionToken = null;
 
 			return BridgeVoidResponse.Ack();
@@ -61,7 +61,7 @@ namespace RalvoTo.Xwc.Core.BridgeModules
 		{
 			if (request.UseBiometrics == null && request.UsePinCode == null)
 			{
-				var serializedUserDataOrEmpty = await Xamarin.Essentials.SecureStorage.GetAsync("telmeno.session-token");
+				var serializedUserDataOrEmpty = await Xamarin.Essentials.SecureStorage.GetAsync(TelmenoEnvironment.SessionTokenStoreId);
 				var storageItem = serializedUserDataOrEmpty != null && serializedUserDataOrEmpty.StartsWith('{')
 					                  ? JsonConvert.DeserializeObject<SecureStorageItem>(serializedUserDataOrEmpty)
 					                  : null;
@@ -77,7 +77,7 @@ namespace RalvoTo.Xwc.Core.BridgeModules
 										   success =>
 										   {
 											   if (success && request.Store)
-												   SecureStorageExt.StoreSecureAsync("telmeno.session-token",
+												   SecureStorageExt.StoreSecureAsync(TelmenoEnvironment.SessionTokenStoreId,
 																					 request.SessionToken,
 																					 request.UseBiometrics ?? false,
 																					 request.UsePinCode

@@ -195,8 +195,7 @@ namespace RalvoTo.Xwc.Core.Infrastructure.Content
 
         private (bool, ServedContentType?, string) HasOfflineContent()
         {
-            var hasBundled = !XwcContext.Settings.EnableBundledContent ? (bool?)null : true;
-            var res = hasBundled.HasValue ? (true, ServedContentType.BundledContent, (string)null) : (false, (ServedContentType?)null, (string)null);
+            var res = XwcContext.Settings.EnableBundledContent ? (true, ServedContentType.BundledContent, (string)null) : (false, (ServedContentType?)null, (string)null);
             var local = CloudConfigManager.LocalConfig;
             if (local?.ZipContentActive?.Version == null)
                 return res;

@@ -89,7 +89,7 @@ namespace RalvoTo.Xwc.Core.Infrastructure.Telmeno
 
 			_contentFetcher = new ContentFetcherTask(invocationContext, progressInfo =>
 															   {
-																   if ((int)progressInfo.Status >= 3 || (int)progressInfo.Status < 1)
+																   if (progressInfo.Status >= ProgressStatus.Cancelled || progressInfo.Status < ProgressStatus.Started)
 																   {
 																	   _contentFetcher = null;
 																	   _onCompletedOrFailed();

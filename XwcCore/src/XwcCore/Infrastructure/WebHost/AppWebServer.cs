@@ -132,7 +132,7 @@ namespace RalvoTo.Xwc.Core.Infrastructure.WebHost
                         .WithLocalSessionManager())
                     {
                         InternalWebServer.WithStaticFolder(
-                            "/.http-device-cache/",
+                            $"/{DeviceFileCacheSegment}/",
                             DeviceFileCachePath,
                             false);
 
@@ -193,12 +193,12 @@ namespace RalvoTo.Xwc.Core.Infrastructure.WebHost
         {
             if (MultiFileModule == null)
             {
-                MultiFileModule = new MultiFileModule("/xwc/pack/");
+                MultiFileModule = new MultiFileModule(MultiFileModule.DefaultPrefix);
             }
 
             InternalWebServer
                 .WithAction(
-                    "/xwc/pack/",
+                    MultiFileModule.DefaultPrefix,
                     HttpVerbs.Any,
                     context => MultiFileModule.Process(context));
         }
@@ -317,7 +317,7 @@ namespace RalvoTo.Xwc.Core.Infrastructure.WebHost
                 Logger.Info($"web server is listing on previous port and in same mode ({ContentType})", LogSource);
 
                 // Notify JS side that app is back
-                XwcContext.BridgeInvocationHelper?.SendLifecycleEvent("AppStateDidResume");
+                XwcContext.BridgeInvocationHelper?.SendLifecycleEvent(BridgeModules.HostBasics.EventNameAppDidResume);
                 XwcContext.BridgeInvocationHelper?.OnWebServerStarted();
 
                 BridgeModules.ModNetworkEvents.ConnectivityOnConnectivityChanged(null, null);

@@ -43,9 +43,9 @@ namespace RalvoTo.Xwc.Core.Infrastructure.WebHost
 
             if (!string.IsNullOrEmpty(TelmenoEnvironment.ClientApiSecret))
             {
-                context.Request.Headers.Remove("x-client-secret");
+                context.Request.Headers.Remove(TelmenoProxy.HttpHeaderNameXClientSecret);
                 context.Request.Headers.Add(
-                    "x-client-secret",
+                    TelmenoProxy.HttpHeaderNameXClientSecret,
                     TelmenoEnvironment.ClientApiSecret);
             }
 

@@ -16,7 +16,7 @@ namespace RalvoTo.Xwc.Core.Models.BridgeModules.Storage
             //p: use pin code
 
             TextValue = doc.Raw;
-            UseBiometrics = doc.UseBiometrics == true ? (bool?)true : null;
+            UseBiometrics = doc.UseBiometrics == true ? true : null;
             UsePinCode = string.IsNullOrWhiteSpace(doc.UsePinCode) ? null : doc.UsePinCode;
         }
 
