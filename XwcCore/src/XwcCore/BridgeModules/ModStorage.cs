@@ -106,7 +106,7 @@ namespace RalvoTo.Xwc.Core.BridgeModules
                 return BridgeRawResponse.NotFound();
             }
 
-            var affected = Db.Value.DeleteValueAsync(exists).Result;
+            Db.Value.DeleteValueAsync(exists).Wait();
 
             return BridgeVoidResponse.Ack();
         }
@@ -171,7 +171,7 @@ namespace RalvoTo.Xwc.Core.BridgeModules
                 Key = Guid.Empty == id ? Guid.NewGuid() : id
             };
             doc.UpdateStored(valueStore);
-            var affected = Db.Value.SaveValueAsync(valueStore).Result;
+            Db.Value.SaveValueAsync(valueStore).Wait();
             return new BridgeDataResponse<DocStorage>(new DocStorage(valueStore));
         }
 

@@ -20,7 +20,7 @@ namespace RalvoTo.Xwc.Core.Misc
                 string installId = Preferences.Get(key, string.Empty);
                 if (string.IsNullOrWhiteSpace(installId))
                 {
-                    installId = Guid.NewGuid().ToString() ?? "";
+                    installId = Guid.NewGuid().ToString();
                     InstallationIdChanged?.Invoke(installId, EventArgs.Empty);
                     Preferences.Set(key, installId);
 

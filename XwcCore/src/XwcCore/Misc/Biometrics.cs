@@ -12,8 +12,7 @@ namespace RalvoTo.Xwc.Core.Misc
     {
         public static async Task<bool> CanUseBiometrics()
         {
-            bool fingerPrintAvailable = await CrossFingerprint.Current.IsAvailableAsync(true);
-            return fingerPrintAvailable;
+            return await CrossFingerprint.Current.IsAvailableAsync(true);
         }
 
         public static async Task<(bool Prompted, bool Granted)> UseBiometrics(BiometricsRq request, InvocationContext context, bool mandatory)

@@ -1,4 +1,4 @@
-using JsonProperty = Newtonsoft.Json.JsonPropertyAttribute;
+using Newtonsoft.Json;
 
 namespace RalvoTo.Xwc.Core.Models.BridgeModules.ClientAuth
 {

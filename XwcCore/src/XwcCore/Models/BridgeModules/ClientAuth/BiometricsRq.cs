@@ -1,6 +1,6 @@
 using RalvoTo.Xwc.Core.BridgeModules;
 using RalvoTo.Xwc.Core.Models.BridgeModules.Storage;
-using JsonProperty = Newtonsoft.Json.JsonPropertyAttribute;
+using Newtonsoft.Json;
 
 namespace RalvoTo.Xwc.Core.Models.BridgeModules.ClientAuth
 {

@@ -1,7 +1,5 @@
 using RalvoTo.Xwc.Core.Models.Settings;
 using Newtonsoft.Json;
-using JsonPropertyAttribute = Newtonsoft.Json.JsonPropertyAttribute;
-using ConstructorAttribute = Newtonsoft.Json.JsonConstructorAttribute;
 
 namespace RalvoTo.Xwc.Core.Models.BridgeModules.Content
 {
@@ -48,7 +46,7 @@ namespace RalvoTo.Xwc.Core.Models.BridgeModules.Content
             }
         }
 
-        [ConstructorAttribute]
+        [JsonConstructor]
         public ContentInfo() { }
 
         [JsonProperty("appName")] public string AppName { get; set; }
