@@ -25,8 +25,8 @@ namespace RalvoTo.Xwc.Core.Models.Internals
         public void SendError(BridgeStatusCode code, string message = null)
         {
             XwcContext.BridgeInvocationHelper.SendContextResponse(message != null
-                                                     ? BridgeDataResponse<string>.FromCode(code, message)
-                                                     : code, this);
+                                                                      ? BridgeDataResponse<string>.FromCode(code, message)
+                                                                      : code, this);
         }
 
         public void SendOk<T>(T data)
